@@ -1,0 +1,41 @@
+namespace CalleVio.Win;
+
+internal sealed class PlanLimitException : Exception
+{
+    public PlanLimitException(string message) : base(message) { }
+}
+
+internal sealed class UpdateRequiredException : Exception
+{
+    /// <summary>
+    /// Takes no arguments, so every instance carries the same localized message.
+    /// </summary>
+    public UpdateRequiredException() : base(Loc.T("This version of CalleVio is out of date. Install the update to keep sharing.")) { }
+}
+
+internal sealed record VideoFolder(int Id, string Name, int SortOrder, int ItemCount);
+
+internal sealed record LibraryItem(
+    string Slug,
+    string Title,
+    string ItemType,
+    long SizeBytes,
+    DateTime CreatedAt,
+    string Url,
+    string? ThumbUrl = null,
+    string? MediaUrl = null,
+    DateTime? ExpiresAt = null,
+    DateTime? RevokedAt = null,
+    bool HasPassword = false,
+    int? VideoId = null,
+    int AssignmentCount = 0,
+    string? Keywords = null,
+    int? DurationSeconds = null,
+    int? FolderId = null)
+{
+    /// <summary>
+    /// Ordinal, case-sensitive match: any other ItemType value, including "Video", counts as not a
+    /// video.
+    /// </summary>
+    public bool IsVideo => ItemType == "video";
+}

@@ -1,0 +1,141 @@
+namespace CalleVio.Win;
+
+/// <summary>
+/// Record equality compares these List members by reference, not by contents. A copy made with
+/// `with` shares the same list instances with the original.
+/// </summary>
+internal sealed record ViewerSelection
+{
+    public List<Guid> IndividualUserIds { get; init; }
+    public List<Guid> GroupIds { get; init; }
+    public List<string> CustomerEmails { get; init; }
+    public bool AskSeenProof { get; init; }
+    public bool AskQuiz { get; init; }
+    public int QuestionCount { get; init; }
+    public bool NotifyOnStart { get; init; }
+    /// <summary>
+    /// The default of 5 for QuestionCount only applies when the argument is left out. It is stored
+    /// apart from any question list.
+    /// </summary>
+    public ViewerSelection(List<Guid> IndividualUserIds, List<Guid> GroupIds, List<string> CustomerEmails, bool AskSeenProof = false, bool AskQuiz = false, int QuestionCount = 5, bool NotifyOnStart = false)
+    {
+        this.IndividualUserIds = IndividualUserIds;
+        this.GroupIds = GroupIds;
+        this.CustomerEmails = CustomerEmails;
+        this.AskSeenProof = AskSeenProof;
+        this.AskQuiz = AskQuiz;
+        this.QuestionCount = QuestionCount;
+        this.NotifyOnStart = NotifyOnStart;
+    }
+    /// <summary>
+    /// Only the three recipient lists count toward emptiness, so the quiz and proof flags do not
+    /// matter. All three lists must be non-null, because each one's Count is read.
+    /// </summary>
+    public bool IsEmpty => IndividualUserIds.Count == 0 && GroupIds.Count == 0 && CustomerEmails.Count == 0;
+    /// <summary>
+    /// The out parameters follow the constructor's parameter order, and positional deconstruction
+    /// depends on it. Reorder both together or neither.
+    /// </summary>
+    public void Deconstruct(out List<Guid> IndividualUserIds, out List<Guid> GroupIds, out List<string> CustomerEmails, out bool AskSeenProof, out bool AskQuiz, out int QuestionCount, out bool NotifyOnStart)
+    {
+        IndividualUserIds = this.IndividualUserIds;
+        GroupIds = this.GroupIds;
+        CustomerEmails = this.CustomerEmails;
+        AskSeenProof = this.AskSeenProof;
+        AskQuiz = this.AskQuiz;
+        QuestionCount = this.QuestionCount;
+        NotifyOnStart = this.NotifyOnStart;
+    }
+}
+
+internal sealed record QuizQuestion
+{
+    public int Id { get; init; }
+    public string Text { get; init; }
+    public List<string> Options { get; init; }
+    /// <summary>
+    /// Nothing here checks that CorrectIndex lies within Options.
+    /// </summary>
+    public int CorrectIndex { get; init; }
+    public bool Included { get; init; }
+    public bool Recommended { get; init; }
+    public bool IsCustom { get; init; }
+    public QuizQuestion(
+        int Id,
+        string Text,
+        List<string> Options,
+        int CorrectIndex,
+        bool Included,
+        bool Recommended,
+        bool IsCustom)
+    {
+        this.Id = Id;
+        this.Text = Text;
+        this.Options = Options;
+        this.CorrectIndex = CorrectIndex;
+        this.Included = Included;
+        this.Recommended = Recommended;
+        this.IsCustom = IsCustom;
+    }
+    public void Deconstruct(
+        out int Id,
+        out string Text,
+        out List<string> Options,
+        out int CorrectIndex,
+        out bool Included,
+        out bool Recommended,
+        out bool IsCustom)
+    {
+        Id = this.Id;
+        Text = this.Text;
+        Options = this.Options;
+        CorrectIndex = this.CorrectIndex;
+        Included = this.Included;
+        Recommended = this.Recommended;
+        IsCustom = this.IsCustom;
+    }
+}
+
+internal sealed record QuizStatus
+{
+    public string Status { get; init; }
+    public string Summary { get; init; }
+    /// <summary>
+    /// This count is stored separately, and nothing here ties it to Questions.Count.
+    /// </summary>
+    public int QuestionCount { get; init; }
+    public List<QuizQuestion> Questions { get; init; }
+    public QuizStatus(string Status, string Summary, int QuestionCount, List<QuizQuestion> Questions)
+    {
+        this.Status = Status;
+        this.Summary = Summary;
+        this.QuestionCount = QuestionCount;
+        this.Questions = Questions;
+    }
+    public void Deconstruct(out string Status, out string Summary, out int QuestionCount, out List<QuizQuestion> Questions)
+    {
+        Status = this.Status;
+        Summary = this.Summary;
+        QuestionCount = this.QuestionCount;
+        Questions = this.Questions;
+    }
+}
+
+internal sealed record QuizDraft
+{
+    public string Text { get; init; }
+    public List<string> Options { get; init; }
+    public int CorrectIndex { get; init; }
+    public QuizDraft(string Text, List<string> Options, int CorrectIndex)
+    {
+        this.Text = Text;
+        this.Options = Options;
+        this.CorrectIndex = CorrectIndex;
+    }
+    public void Deconstruct(out string Text, out List<string> Options, out int CorrectIndex)
+    {
+        Text = this.Text;
+        Options = this.Options;
+        CorrectIndex = this.CorrectIndex;
+    }
+}
