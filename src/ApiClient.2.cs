@@ -1,3 +1,4 @@
+using System.Windows.Forms;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -130,7 +131,7 @@ internal sealed class ApiClient
             {
                 // This drops any build metadata after '+', e.g. "2.3.1+9f0c" is sent as "2.3.1".
                 var version = Application.ProductVersion.Split('+')[0];
-                using var request = new HttpRequestMessage(HttpMethod.Post, "https://app.videoportal.example/api/support/desktop-auth")
+                using var request = new HttpRequestMessage(HttpMethod.Post, Config.ApiBaseUrl + "support/desktop-auth")
                 { Content = JsonContent.Create(new { platform = "windows", version, @event = eventName, code, hint }, options: Json) };
                 (await Http.SendAsync(request)).Dispose();
             }
@@ -155,7 +156,7 @@ internal sealed class ApiClient
         {
             // The file is opened inside the retried lambda, so every attempt streams the whole
             // file from its start rather than from where a failed attempt stopped.
-            await using var file = File.OpenRead(filePath);
+            using var file = File.OpenRead(filePath);
             using var request = new HttpRequestMessage(HttpMethod.Put, uploadUrl);
             // Azure Blob Storage's Put Blob requires this header to say which blob type to create.
             request.Headers.Add("x-ms-blob-type", "BlockBlob");

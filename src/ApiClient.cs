@@ -39,3 +39,13 @@ internal sealed record LibraryItem(
     /// </summary>
     public bool IsVideo => ItemType == "video";
 }
+
+internal sealed record UploadTicket(string UploadUrl, string BlobName);
+
+internal sealed record ReservedLink(string Slug, string Url, string BlobName, string UploadUrl);
+
+internal sealed record ShareLink(string Slug, string Url, int? VideoId, int AssignmentCount);
+
+internal sealed record DirectoryUser(Guid Id, string DisplayName, string Email);
+
+internal sealed record VideoGroup(Guid Id, string Name, bool IsExclusionList);

@@ -1,3 +1,5 @@
+using System.Drawing;
+using System.Windows.Forms;
 using System.Runtime.InteropServices;
 
 namespace CalleVio.Win;
@@ -16,6 +18,7 @@ internal sealed class CountdownForm : Form
     private readonly Rectangle _area;
     private readonly int _seconds;
     private readonly bool _atCorner;
+    private readonly bool _showCountdownNumber;
     private string _count;
     private bool _cancelled;
 
@@ -30,12 +33,13 @@ internal sealed class CountdownForm : Form
 
     private int _diameter = BaseDiameter;
 
-    public CountdownForm(Rectangle area, int seconds = 3, bool atCorner = false)
+    public CountdownForm(Rectangle area, int seconds = 3, bool atCorner = false, bool showCountdownNumber = true)
     {
         _area = area;
         // Zero or negative counts become 1, so at least one number always shows.
         _seconds = Math.Max(1, seconds);
         _atCorner = atCorner;
+        _showCountdownNumber = showCountdownNumber;
         _count = _seconds.ToString();
         FormBorderStyle = FormBorderStyle.None;
         StartPosition = FormStartPosition.Manual;
@@ -114,6 +118,7 @@ internal sealed class CountdownForm : Form
     protected override void OnPaint(PaintEventArgs e)
     {
         base.OnPaint(e);
+        if (!_showCountdownNumber) return;
         Graphics g = e.Graphics;
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
         using FontFamily family = new("Segoe UI");
@@ -129,6 +134,9 @@ internal sealed class CountdownForm : Form
     }
 
     protected override bool ShowWithoutActivation => true;
+
+    // Mono's Windows Forms has no DeviceDpi and does no DPI scaling: one device pixel per logical one.
+    private new int DeviceDpi => 96;
 
     protected override CreateParams CreateParams
     {

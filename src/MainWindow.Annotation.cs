@@ -58,6 +58,10 @@ internal sealed class AnnotationForm : Form
     private readonly List<Button> _toolButtons = new();
     private readonly List<Button> _colorButtons = new();
 
+    // Mono's Windows Forms has neither of these and does no DPI scaling: one device pixel per logical one.
+    private new int DeviceDpi => 96;
+    private new int LogicalToDeviceUnits(int value) => value;
+
     /// <summary>Annotate the saved PNG in place. True only when Accept was
     /// chosen, so a cancelled editor halts the send.</summary>
     public static bool Annotate(string path, string confirmText)

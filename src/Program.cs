@@ -139,3 +139,43 @@ internal sealed record QuizDraft
         CorrectIndex = this.CorrectIndex;
     }
 }
+
+internal static class Program
+{
+    /// <summary>"pid start-ticks" of the running instance; a launch that finds it alive is the second one.</summary>
+    private static string InstancePath => Path.Combine(Config.DataFolder, "instance.pid");
+
+    [STAThread]
+    private static void Main()
+    {
+        Velopack.VelopackApp.Build().Run();
+        if (AnotherInstanceRuns())
+        {
+            // One instance per user: a callevio:// link goes to the running one, which watches for it.
+            if (ProtocolActivation.CommandLineUrl() is { } url) ProtocolActivation.HandOff(url);
+            return;
+        }
+        using (var self = System.Diagnostics.Process.GetCurrentProcess())
+        {
+            Directory.CreateDirectory(Config.DataFolder);
+            File.WriteAllText(InstancePath, $"{self.Id} {self.StartTime.ToUniversalTime().Ticks}");
+        }
+        System.Windows.Forms.Application.EnableVisualStyles();
+        System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+        Ui.AvaloniaBoot.Start();
+        System.Windows.Forms.Application.Run(new TrayContext());
+        File.Delete(InstancePath);
+    }
+
+    private static bool AnotherInstanceRuns()
+    {
+        try
+        {
+            var parts = File.ReadAllText(InstancePath).Split(' ');
+            using var other = System.Diagnostics.Process.GetProcessById(int.Parse(parts[0]));
+            // The start time tells a live instance from an unrelated process that reused its id.
+            return Math.Abs(other.StartTime.ToUniversalTime().Ticks - long.Parse(parts[1])) < TimeSpan.TicksPerSecond;
+        }
+        catch { return false; }
+    }
+}

@@ -187,7 +187,7 @@ internal sealed class RecordingHudForm : Form
         if (m.Msg == WmDpiChanged)
         {
             // Swallow, so the hand-scaled layout is not rescaled a second time.
-            m.Result = 0;
+            m.Result = IntPtr.Zero;
             return;
         }
         base.WndProc(ref m);

@@ -70,7 +70,7 @@ namespace CalleVio.Win
         private static Rectangle _selection;
         private static Action<(Screen screen, Rectangle region)?>? _finish;
     
-        public static Task<(Screen screen, Rectangle region)?> SelectAsync()
+        public static Task<(Screen screen, Rectangle Region)?> SelectAsync()
         {
             var tcs = new TaskCompletionSource<(Screen screen, Rectangle region)?>(
                 TaskCreationOptions.RunContinuationsAsynchronously);
@@ -129,15 +129,15 @@ namespace CalleVio.Win
             _hookProc = MouseProc;
             // Thread id 0 makes the hook global, so drags are seen on every monitor.
             _hook = SetWindowsHookEx(WhMouseLl, _hookProc, GetModuleHandle(null), 0);
-            return _hook != nint.Zero;
+            return _hook != IntPtr.Zero;
         }
     
         private static void Unhook()
         {
-            if (_hook != nint.Zero)
+            if (_hook != IntPtr.Zero)
             {
                 UnhookWindowsHookEx(_hook);
-                _hook = nint.Zero;
+                _hook = IntPtr.Zero;
             }
     
             _hookProc = null;
@@ -146,11 +146,11 @@ namespace CalleVio.Win
         private static nint MouseProc(int nCode, nint wParam, nint lParam)
         {
             // Negative nCode must be passed straight on without processing.
-            if (nCode >= 0 && _finish != null && lParam != nint.Zero)
+            if (nCode >= 0 && _finish != null && lParam != IntPtr.Zero)
             {
                 var data = Marshal.PtrToStructure<MsllHookStruct>(lParam);
                 var pt = new Point(data.pt.X, data.pt.Y);
-                var msg = wParam.ToInt32();
+                var msg = (int)wParam;
     
                 // Marshal to the UI thread.
                 var target = _forms?.FirstOrDefault();
@@ -275,7 +275,7 @@ namespace CalleVio.Win
                 {
                     // Returning here skips the default DPI handling and re-reads the monitor's
                     // bounds instead.
-                    m.Result = nint.Zero;
+                    m.Result = IntPtr.Zero;
                     Bounds = Screen.FromHandle(Handle).Bounds;
                     return;
                 }
@@ -298,7 +298,7 @@ namespace CalleVio.Win
             {
                 // With the hook installed, input comes from MouseProc, so the overlay's own events
                 // would handle it twice.
-                if (_hook != nint.Zero) return;
+                if (_hook != IntPtr.Zero) return;
                 if (e.Button == MouseButtons.Right)
                 {
                     _finish?.Invoke(null);
@@ -311,12 +311,12 @@ namespace CalleVio.Win
     
             protected override void OnMouseMove(MouseEventArgs e)
             {
-                if (_hook == nint.Zero && _start != null) OnHookMouse(WmMouseMove, PointToScreen(e.Location));
+                if (_hook == IntPtr.Zero && _start != null) OnHookMouse(WmMouseMove, PointToScreen(e.Location));
             }
     
             protected override void OnMouseUp(MouseEventArgs e)
             {
-                if (_hook != nint.Zero) return;
+                if (_hook != IntPtr.Zero) return;
                 OnHookMouse(WmLButtonUp, PointToScreen(e.Location));
             }
     

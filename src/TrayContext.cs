@@ -1484,7 +1484,7 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
     {
         // Returns true (keep going) when annotation is off and not forced.
         if (!force && !_settings.AnnotateScreenshots) return true;
-        if (await AnnotationWindow.AnnotateAsync(path, confirmText)) return true;
+        if (AnnotationForm.Annotate(path, confirmText)) return true;
         // Cancelling the annotation deletes the capture, so nothing is uploaded or copied.
         try { File.Delete(path); }
         catch (Exception e) { FileLog.Write("discard cancelled screenshot failed: " + e.Message); }

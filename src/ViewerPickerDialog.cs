@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Linq;
 using System.Net.Mail;
 using System.Windows.Forms;
@@ -95,7 +96,7 @@ internal sealed class ViewerPickerDialog : Form
         layout.Controls.Add(new Label { Text = "Find people in your organization", AutoSize = true }, 0, 1);
         layout.Controls.Add(new Label { Text = "Will be asked to watch", AutoSize = true }, 1, 1);
 
-        _search = new TextBox { Width = fieldWidth, PlaceholderText = "Type a name or email" };
+        _search = new TextBox { Width = fieldWidth };
         // Restarting the timer on each keystroke means a search runs only after 300 ms of no
         // typing.
         _search.TextChanged += (_, _) => { _debounce.Stop(); _debounce.Start(); };
@@ -218,10 +219,10 @@ internal sealed class ViewerPickerDialog : Form
             // Commas, semicolons and spaces all separate addresses. Blanks are dropped and
             // case-insensitive duplicates are removed before checking.
             var typed = _customerEmails.Text.Split(new[] { ',', ';', ' ' },
-                StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                StringSplitOptions.RemoveEmptyEntries).Select(m => m.Trim())
                 .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             // Addresses are checked at submit, not on every keystroke.
-            var badEmail = typed.FirstOrDefault(m => !MailAddress.TryCreate(m, out _));
+            var badEmail = typed.FirstOrDefault(m => !MailAddress.TryCreate(m, out var _));
             if (badEmail != null)
             {
                 _status.Text = $"“{badEmail}” is not an email address.";

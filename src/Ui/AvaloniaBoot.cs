@@ -29,6 +29,16 @@ internal static class AvaloniaBoot
         // TranslateMessage/DispatchMessage path so WinForms cannot swallow
         // TextBox shortcuts before Avalonia sees them.
         System.Windows.Forms.Application.AddMessageFilter(new AvaloniaKeyMessageFilter());
+
+        // Where the two don't share one message queue (X11), Avalonia's dispatcher is run in short
+        // slices from the Windows Forms loop, so its windows draw and posted work runs.
+        var pump = new System.Windows.Forms.Timer { Interval = 10 };
+        pump.Tick += (_, _) =>
+        {
+            using var slice = new CancellationTokenSource(5);
+            Avalonia.Threading.Dispatcher.UIThread.MainLoop(slice.Token);
+        };
+        pump.Start();
     }
 
     private sealed class AvaloniaKeyMessageFilter : System.Windows.Forms.IMessageFilter
@@ -61,7 +71,7 @@ internal static class AvaloniaBoot
 
         private bool IsAvaloniaWindow(nint hwnd)
         {
-            if (hwnd == nint.Zero) return false;
+            if (hwnd == IntPtr.Zero) return false;
             if (_classCache.TryGetValue(hwnd, out var cached)) return cached;
 
             // A class name longer than 63 characters is cut short, which still leaves the prefix

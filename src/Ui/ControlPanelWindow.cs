@@ -608,7 +608,7 @@ internal sealed class ControlPanelWindow : Window
         {
             using var response = await _thumbs.GetAsync(url);
             response.EnsureSuccessStatusCode();
-            await using (var net = await response.Content.ReadAsStreamAsync())
+            using (var net = await response.Content.ReadAsStreamAsync())
             {
                 // Decode from a buffered copy — the network stream isn't seekable.
                 using var ms = new MemoryStream();

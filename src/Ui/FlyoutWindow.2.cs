@@ -29,7 +29,7 @@ internal sealed class FlyoutWindow : Window
         CanResize = false;
         Topmost = true;
         ShowInTaskbar = false;
-        WindowDecorations = WindowDecorations.None;
+        SystemDecorations = SystemDecorations.None;
         // Tried in order: acrylic, then plain blur, then no transparency; PaintBackground reads
         // the level actually granted.
         TransparencyLevelHint = [WindowTransparencyLevel.AcrylicBlur, WindowTransparencyLevel.Blur, WindowTransparencyLevel.None];

@@ -28,7 +28,7 @@ internal sealed class HotKeyEditorWindow : Window
     public HotKeyEditorWindow(IReadOnlyDictionary<HotKeyWindow.HotKeyAction, System.Windows.Forms.Keys> current)
     {
         // Copied so cancelling leaves the caller's dictionary untouched.
-        _combos = new(current);
+        _combos = current.ToDictionary(p => p.Key, p => p.Value);
         VsUi.Dialog(this, Loc.T("Customize Hotkeys"), false);
         _hint = VsTheme.Hint(DefaultHint);
         _hint.MaxWidth = 360;

@@ -26,7 +26,7 @@ internal sealed class RecordingHudWindow : Window
         _screen = screen;
         _region = region;
         AvaloniaBoot.Start();
-        WindowDecorations = WindowDecorations.None;
+        SystemDecorations = SystemDecorations.None;
         SizeToContent = SizeToContent.WidthAndHeight;
         CanResize = false;
         Topmost = true;

@@ -257,7 +257,7 @@ internal sealed class ViewerPickerWindow : Window
     private void TrySend()
     {
         var emails = (_customerEmails.Text ?? "")
-            .Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(m => m.Trim())
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
         // The first invalid address stops the send and is named in the status line; nothing is
