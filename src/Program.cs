@@ -149,6 +149,12 @@ internal static class Program
     private static void Main()
     {
         Velopack.VelopackApp.Build().Run();
+        // Region Share is its own process (see TrayContext.LaunchRegionShare): no tray, no single-instance rule.
+        if (Environment.GetCommandLineArgs().Contains("--region-share"))
+        {
+            System.Windows.Forms.Application.Run(new RegionShareWindow());
+            return;
+        }
         if (AnotherInstanceRuns())
         {
             // One instance per user: a callevio:// link goes to the running one, which watches for it.

@@ -448,10 +448,10 @@ internal sealed class FlyoutWindow : Window
 
     private Control Header()
     {
-        // "CalleVio" with Seen in the brand accent.
+        // "CalleVio" with Vio in the brand accent.
         var title = new TextBlock { FontSize = 15, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center, Margin = new Avalonia.Thickness(12, 4, 0, 4) };
-        title.Inlines!.Add(new Avalonia.Controls.Documents.Run("Vid"));
-        title.Inlines.Add(new Avalonia.Controls.Documents.Run("Seen")
+        title.Inlines!.Add(new Avalonia.Controls.Documents.Run("Calle"));
+        title.Inlines.Add(new Avalonia.Controls.Documents.Run("Vio")
         {
             Foreground = new SolidColorBrush(ActualThemeVariant == Avalonia.Styling.ThemeVariant.Dark
                 ? VsTheme.AccentDark : VsTheme.Accent),
