@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Starts CalleVio on this machine: the CalleVio service stand-in on 127.0.0.1 (unless one already
-# answers), a notification area (trayer) when none runs, then the program with its arguments.
+# answers), a notification area (trayer) and a compositor (xcompmgr, for the dimmed overlays) when
+# none runs, then the program with its arguments.
 # Headless: xvfb-run -a -s "-screen 0 1280x800x24" ./start.sh
 set -euo pipefail
 root="$(cd "$(dirname "$0")" && pwd)"
@@ -15,4 +16,5 @@ if ! curl -s -o /dev/null "http://127.0.0.1:$port/_store"; then
   for _ in $(seq 50); do curl -s -o /dev/null "http://127.0.0.1:$port/_store" && break; sleep 0.2; done
 fi
 pgrep -x trayer >/dev/null || { trayer --edge bottom --align right --widthtype pixel --width 120 --height 32 --transparent false & sleep 1; }
+pgrep -x xcompmgr >/dev/null || { xcompmgr & }
 exec mono "$root/src/bin/Debug/net48/CalleVio.exe" "$@"

@@ -32,11 +32,18 @@ internal static class AvaloniaBoot
 
         // Where the two don't share one message queue (X11), Avalonia's dispatcher is run in short
         // slices from the Windows Forms loop, so its windows draw and posted work runs.
+        // Avalonia installs its SynchronizationContext on this thread (at setup and in every slice);
+        // Windows Forms code that awaits must resume through its own.
+        var windowsForms = new System.Windows.Forms.WindowsFormsSynchronizationContext();
+        SynchronizationContext.SetSynchronizationContext(windowsForms);
         var pump = new System.Windows.Forms.Timer { Interval = 10 };
         pump.Tick += (_, _) =>
         {
-            using var slice = new CancellationTokenSource(5);
-            Avalonia.Threading.Dispatcher.UIThread.MainLoop(slice.Token);
+            // The slice ends on Avalonia's own timer, so an idle Avalonia loop wakes up for it.
+            var slice = new Avalonia.Threading.DispatcherFrame();
+            Avalonia.Threading.DispatcherTimer.RunOnce(() => slice.Continue = false, TimeSpan.FromMilliseconds(5));
+            Avalonia.Threading.Dispatcher.UIThread.PushFrame(slice);
+            SynchronizationContext.SetSynchronizationContext(windowsForms);
         };
         pump.Start();
     }
