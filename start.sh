@@ -15,6 +15,6 @@ if ! curl -s -o /dev/null "http://127.0.0.1:$port/_store"; then
     --data "${CALLEVIO_SERVER_DATA:-$HOME/.local/share/CalleVio-service}" >>"${TMPDIR:-/tmp}/callevio-service.log" 2>&1 &
   for _ in $(seq 50); do curl -s -o /dev/null "http://127.0.0.1:$port/_store" && break; sleep 0.2; done
 fi
-pgrep -x trayer >/dev/null || { trayer --edge bottom --align right --widthtype pixel --width 120 --height 32 --transparent false & sleep 1; }
-pgrep -x xcompmgr >/dev/null || { xcompmgr & }
+xdotool search --class trayer >/dev/null || { trayer --edge bottom --align right --widthtype pixel --width 120 --height 32 --transparent false & sleep 1; }
+xcompmgr 2>/dev/null &   # ends at once where a compositor already runs
 exec mono "$root/src/bin/Debug/net48/CalleVio.exe" "$@"
