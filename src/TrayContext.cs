@@ -988,7 +988,9 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
             CaptureFeedback.Flash(sel.Region);
             if (!await MaybeAnnotateAsync(path, Loc.T("Copy"), force: false)) return;   // discard, no clipboard copy
             // The bitmap is disposed right after copying, so the PNG stays free to rename below.
-            using (var bmp = new Bitmap(path))
+            // Mono's X11 clipboard offers images to no other program: there xclip offers the PNG.
+            if (Environment.OSVersion.Platform == PlatformID.Unix) Process.Start("xclip", $"-selection clipboard -t image/png -i \"{path}\"").WaitForExit();
+            else using (var bmp = new Bitmap(path))
                 Clipboard.SetImage(bmp);
             // Idle is set before the rename prompt, so a waiting rename dialog does not block new
             // captures.
