@@ -75,6 +75,8 @@ internal sealed class AnnotationForm : Form
             // stream for as long as the Bitmap lives, and keeping it open would hold the file that
             // is saved over later.
             image = new Bitmap(decoded);
+            // Mono's copy has no resolution (0 dpi), which Flatten's SetResolution rejects.
+            image.SetResolution(decoded.HorizontalResolution, decoded.VerticalResolution);
         }
 
         using (image)
@@ -248,10 +250,10 @@ internal sealed class AnnotationForm : Form
         Controls.Add(_canvas);
         Controls.Add(toolbar);
         Controls.Add(footer);
-        // The width never drops below 560 logical px, so the toolbar has room even for narrow
-        // images. The height is image plus both bars.
+        // The width never drops below 600 logical px, so the toolbar (578 px with its margins) has
+        // room even for narrow images. The height is image plus both bars.
         ClientSize = new Size(
-            Math.Max((int)_displaySize.Width, LogicalToDeviceUnits(560)),
+            Math.Max((int)_displaySize.Width, LogicalToDeviceUnits(600)),
             (int)_displaySize.Height + toolbar.Height + footer.Height);
 
         SelectTool(Tool.Arrow);
