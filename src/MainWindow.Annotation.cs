@@ -237,6 +237,8 @@ internal sealed class AnnotationForm : Form
             Font = new Font(SystemFonts.DefaultFont.FontFamily,
                             TextSize * _dpi, FontStyle.Bold, GraphicsUnit.Pixel),
         };
+        // Without this the form's Accept/Cancel buttons take Enter and Escape before KeyDown sees them.
+        _textEntry.PreviewKeyDown += (_, e) => e.IsInputKey |= e.KeyCode is Keys.Enter or Keys.Escape;
         _textEntry.KeyDown += (_, e) =>
         {
             if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; CommitTextEdit(); }
