@@ -1259,7 +1259,7 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
                 + "\n\n" + Loc.T("Open the billing page to upgrade?");
             // The billing page opens only if the user confirms.
             if (await VsUi.ConfirmAsync(Loc.T("Plan limit reached"), message, Loc.T("Yes"), Loc.T("No")))
-                Process.Start(new ProcessStartInfo("https://app.videoshare.example/billing") { UseShellExecute = true });
+                Process.Start("explorer.exe", "https://app.videoshare.example/billing");
         }
         catch (UpdateRequiredException)
         {
@@ -1640,7 +1640,7 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
     void Ui.IFlyoutHost.OpenCapturesFolder() => Process.Start("explorer.exe", Config.CapturesFolder);
 
     void Ui.IFlyoutHost.OpenMyVideos() =>
-        Process.Start(new ProcessStartInfo("https://app.videoshare.example/") { UseShellExecute = true });
+        Process.Start("explorer.exe", "https://app.videoshare.example/");
 
     /// <summary>
     /// The sign-in and sign-out tasks are not awaited; both catch or log their own errors.

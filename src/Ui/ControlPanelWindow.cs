@@ -723,7 +723,6 @@ internal sealed class ControlPanelWindow : Window
 
     private static void OpenUrl(string url)
     {
-        System.Diagnostics.Process.Start(
-            new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
+        System.Diagnostics.Process.Start("explorer.exe", url);
     }
 }
