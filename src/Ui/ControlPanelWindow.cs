@@ -558,10 +558,14 @@ internal sealed class ControlPanelWindow : Window
         menu.Items.Add(FlyoutItem(Loc.T("Copy Link"), () => CopyText(item.Url)));
         menu.Items.Add(FlyoutItem(Loc.T("Open in Browser"), () => OpenUrl(item.Url)));
         if (item.IsVideo && item.VideoId is null)
-            menu.Items.Add(FlyoutItem(Loc.T("Ask who should watch"), () =>
+            menu.Items.Add(FlyoutItem(Loc.T("Ask who should watch"), async () =>
             {
+                // Reloads afterwards like the row's button, so the row then says "Sent for review".
                 if (SendForReview is not null)
-                    _ = SendForReview(item);
+                {
+                    await SendForReview(item);
+                    await RefreshLibraryAsync();
+                }
             }));
         var moveRoot = new MenuItem { Header = Loc.T("Move to folder") };
         // Passing a null folder id moves the capture out of any folder.
