@@ -225,6 +225,10 @@ internal sealed class ApiClient
                 }
                 catch { /* non-JSON error body: keep the status-code message */ }
 
+                // A bare 5xx (the gateway's Error 500: no problem body) throws HttpRequestException
+                // with its status, which WithTransportRetry retries.
+                if ((int)response.StatusCode >= 500 && title is null && detail is null)
+                    response.EnsureSuccessStatusCode();
                 // A plan refusal needs both status 402 and code "plan_limit". Any other 402
                 // becomes a plain InvalidOperationException.
                 if (response.StatusCode == HttpStatusCode.PaymentRequired && code == "plan_limit")
