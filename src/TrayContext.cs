@@ -1090,8 +1090,13 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
         };
         if (dlg.ShowDialog() != DialogResult.OK) return;
 
-        // The dialog filter does not stop other file types being chosen; only the size is checked
-        // here.
+        // The dialog filter does not stop other file types being typed in, so the type is checked
+        // here as for a drop.
+        if (Path.GetExtension(dlg.FileName).ToLowerInvariant() is not (".mp4" or ".m4v" or ".webm"))
+        {
+            Notify(Loc.T("Can't upload that file"), Loc.T("Drop an .mp4, .m4v, or .webm video."));
+            return;
+        }
         if (new FileInfo(dlg.FileName).Length > MaxShareBytes)
         {
             Notify(Loc.T("Video too large"), Loc.T("Videos over 2 GB can't be shared."));
@@ -1261,7 +1266,7 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
                 + "\n\n" + Loc.T("Open the billing page to upgrade?");
             // The billing page opens only if the user confirms.
             if (await VsUi.ConfirmAsync(Loc.T("Plan limit reached"), message, Loc.T("Yes"), Loc.T("No")))
-                Process.Start(new ProcessStartInfo("https://app.videoshare.example/billing") { UseShellExecute = true });
+                Process.Start("explorer.exe", "https://app.videoshare.example/billing");
         }
         catch (UpdateRequiredException)
         {
@@ -1642,7 +1647,7 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
     void Ui.IFlyoutHost.OpenCapturesFolder() => Process.Start("explorer.exe", Config.CapturesFolder);
 
     void Ui.IFlyoutHost.OpenMyVideos() =>
-        Process.Start(new ProcessStartInfo("https://app.videoshare.example/") { UseShellExecute = true });
+        Process.Start("explorer.exe", "https://app.videoshare.example/");
 
     /// <summary>
     /// The sign-in and sign-out tasks are not awaited; both catch or log their own errors.
