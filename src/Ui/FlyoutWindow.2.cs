@@ -99,7 +99,7 @@ internal sealed class FlyoutWindow : Window
             try { body.Measure(new Size(Math.Max(1, Width - 12), double.PositiveInfinity)); guess = body.DesiredSize.Height + 16; }
             catch (Exception ex) { FileLog.Write("flyout measure failed: " + ex.Message); }
         }
-        Height = guess > 40 && double.IsFinite(guess) ? Math.Min(Math.Max(guess, 120), maxHeight) : maxHeight;
+        if (!IsVisible) Height = guess > 40 && double.IsFinite(guess) ? Math.Min(Math.Max(guess, 120), maxHeight) : maxHeight;
         Content = new Border
         {
             Padding = new Avalonia.Thickness(6, 8),
