@@ -9,7 +9,7 @@ public class SettingsTests
     [Fact]
     public void A_customized_hotkey_and_toggles_survive_save_and_load()
     {
-        var settings = Settings.Load();
+        var settings = new Settings();
         var combos = HotKeyCombos.FromSettings(settings);
         combos[HotKeyAction.Screenshot] = Keys.Control | Keys.Alt | Keys.S;
         HotKeyCombos.ApplyTo(settings, combos);
