@@ -149,7 +149,7 @@ internal sealed class HotKeyEditorWindow : Window
         {
             // Esc never binds here; it restores the saved combo.
             text.Text = HotKeyCombos.Format(_combos[action]);
-            _hint.Foreground = null;
+            _hint.ClearValue(TextBlock.ForegroundProperty);
             _hint.Opacity = 0.65;
             _hint.Text = DefaultHint;
             return;
@@ -192,7 +192,7 @@ internal sealed class HotKeyEditorWindow : Window
         // Keys packs the key code and modifier flags into one value, e.g. Keys.S | Keys.Control.
         _combos[action] = key | mods;
         text.Text = HotKeyCombos.Format(key | mods);
-        _hint.Foreground = null;
+        _hint.ClearValue(TextBlock.ForegroundProperty);
         _hint.Opacity = 0.65;
         _hint.Text = DefaultHint;
         // Alt+Shift is the Windows keyboard-layout switch chord. Warn rather than block: the
