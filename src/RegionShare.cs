@@ -90,7 +90,8 @@ internal sealed class RegionShareFrame
                 BackColor = Color.FromArgb(0, 120, 212),
                 Cursor = side is Side.Bottom ? Cursors.SizeNS : side is Side.Right ? Cursors.SizeWE : Cursors.SizeAll,
             };
-            edge.MouseDown += (_, _) => { _pressedAt = Cursor.Position; _pressedArea = CaptureArea; };
+            // Focus too: Mono sends keys to the focused form, not to the one clicked, so Esc would miss the frame.
+            edge.MouseDown += (_, _) => { _pressedAt = Cursor.Position; _pressedArea = CaptureArea; edge.Focus(); };
             edge.MouseMove += (_, e) =>
             {
                 if (e.Button != MouseButtons.Left) return;
