@@ -122,7 +122,8 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
 
         // Both mouse buttons open the same flyout; there is no separate context menu.
         _tray.MouseClick += (_, e) => { if (e.Button is System.Windows.Forms.MouseButtons.Left or System.Windows.Forms.MouseButtons.Right) ToggleFlyout(); };
-        _tray.MouseDoubleClick += (_, e) => { if (e.Button == System.Windows.Forms.MouseButtons.Left) ShowControlPanel(); };
+        // Mono's NotifyIcon never clears its double-click flag, so no MouseClick would follow the first double click.
+        _tray.MouseDoubleClick += (_, e) => { if (e.Button == System.Windows.Forms.MouseButtons.Left) ShowControlPanel(); typeof(NotifyIcon).GetField("double_click", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.SetValue(_tray, false); };
 
         _elapsedTimer.Tick += (_, _) =>
         {
