@@ -1450,8 +1450,10 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
         if ((_settings.LanguageOverride ?? "") == (code ?? "")) return;
         _settings.LanguageOverride = code;
         _settings.Save();
+        // Quit's cleanup first: Application.Exit leaves the tray icon to its finalizer, where Mono hangs, and the
+        // hotkeys held until the old process is gone.
         if (await VsUi.ConfirmAsync(Loc.T("CalleVio"), Loc.T("Restart CalleVio now to apply the new language?"), Loc.T("Yes"), Loc.T("No")))
-            System.Windows.Forms.Application.Restart();
+        { ExitThread(); System.Windows.Forms.Application.Restart(); }
     }
 
     // ---- Helpers ------------------------------------------------------------
