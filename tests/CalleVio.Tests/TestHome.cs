@@ -1,6 +1,17 @@
 using System.Runtime.CompilerServices;
+using Xunit.Abstractions;
+using Xunit.Sdk;
+
+[assembly: TestFramework("CalleVio.Tests.HomeFirst", "CalleVio.Tests")]
 
 namespace CalleVio.Tests;
+
+/// <summary>Mono runs the module initializer only once a type with a static constructor is touched, which a test
+/// class reaching Config first never does; xunit builds its framework before any test runs.</summary>
+public sealed class HomeFirst : XunitTestFramework
+{
+    public HomeFirst(IMessageSink sink) : base(sink) => TestHome.Init();
+}
 
 /// <summary>Points the program's data and captures folders at a fresh temp folder before anything reads them.</summary>
 internal static class TestHome

@@ -1,0 +1,86 @@
+using System.Drawing;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+using CalleVio.Win;
+using Microsoft.Win32;
+using static CalleVio.Win.HotKeyWindow;
+
+namespace CalleVio.Tests;
+
+public class TrayTests
+{
+    [Fact]
+    public void A_combo_another_client_holds_is_reported_recovered_once_released_and_then_reaches_its_action()
+    {
+        var other = XOpenDisplay(null);
+        XGrabKey(other, XKeysymToKeycode(other, (IntPtr)'5'), ShiftMask | Mod1Mask, XDefaultRootWindow(other), false, 1, 1);
+        XSync(other, false);
+        using var window = new HotKeyWindow();
+        HotKeyAction? pressed = null;
+        window.HotKeyPressed += a => pressed = a;
+
+        Assert.Equal(HotKeyAction.Screenshot, Assert.Single(window.Register(HotKeyCombos.FromSettings(new Settings()))));
+        Assert.Empty(window.RetryFailed());
+        XCloseDisplay(other);
+        Assert.Equal(HotKeyAction.Screenshot, Assert.Single(window.RetryFailed()));
+        Assert.Empty(window.Failed);
+
+        var keyboard = XOpenDisplay(null);
+        var keys = new[] { 0xffe9, 0xffe1, '5' }.Select(k => XKeysymToKeycode(keyboard, (IntPtr)k)).ToArray();
+        foreach (var k in keys) XTestFakeKeyEvent(keyboard, k, true, 0);
+        foreach (var k in Enumerable.Reverse(keys)) XTestFakeKeyEvent(keyboard, k, false, 0);
+        XSync(keyboard, false);
+        XCloseDisplay(keyboard);
+        for (var until = DateTime.UtcNow.AddSeconds(5); pressed is null && DateTime.UtcNow < until; Thread.Sleep(20)) Application.DoEvents();
+        Assert.Equal(HotKeyAction.Screenshot, pressed);
+    }
+
+    [Fact]
+    public void Launch_at_login_writes_the_quoted_program_and_removes_it()
+    {
+        var was = LoginLaunch.IsEnabled();
+        try
+        {
+            LoginLaunch.SetEnabled(true);
+            using (var key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                Assert.Equal($"\"{Application.ExecutablePath}\"", key!.GetValue("CalleVio"));
+            Assert.True(LoginLaunch.IsEnabled());
+            LoginLaunch.SetEnabled(false);
+            Assert.False(LoginLaunch.IsEnabled());
+        }
+        finally { LoginLaunch.SetEnabled(was); }
+    }
+
+    [Theory]
+    [InlineData("Top", 30, -20, 130, 80, 400, 300)]
+    [InlineData("Right", 50, 70, 100, 100, 450, 300)]
+    [InlineData("Bottom", 0, -290, 100, 100, 400, 80)]
+    public void Dragging_the_top_edge_moves_the_shared_area_and_the_far_edges_resize_it(string side, int dx, int dy, int x, int y, int w, int h)
+    {
+        var sides = typeof(RegionShareFrame).GetNestedType("Side", BindingFlags.NonPublic)!;
+        var dragged = typeof(RegionShareFrame).GetMethod("Dragged", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var area = dragged.Invoke(null, new[] { new Rectangle(100, 100, 400, 300), Enum.Parse(sides, side), new Size(dx, dy) });
+        Assert.Equal(new Rectangle(x, y, w, h), area);
+    }
+
+    [Fact]
+    public async Task A_build_not_installed_by_the_installer_is_not_updated_and_a_running_check_says_busy()
+    {
+        Velopack.VelopackApp.Build().Run();   // as Program.Main does first
+        var updates = new UpdateService();
+        Assert.Equal(UpdateCheckOutcome.NotInstalled, await updates.CheckAsync());
+        Assert.False(updates.IsChecking);
+        typeof(UpdateService).GetField("_checking", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(updates, 1);
+        Assert.Equal(UpdateCheckOutcome.Busy, await updates.CheckAsync());
+    }
+
+    private const uint ShiftMask = 1, Mod1Mask = 8;
+    [DllImport("libX11.so.6")] private static extern IntPtr XOpenDisplay(string? name);
+    [DllImport("libX11.so.6")] private static extern int XCloseDisplay(IntPtr display);
+    [DllImport("libX11.so.6")] private static extern IntPtr XDefaultRootWindow(IntPtr display);
+    [DllImport("libX11.so.6")] private static extern byte XKeysymToKeycode(IntPtr display, IntPtr keysym);
+    [DllImport("libX11.so.6")] private static extern int XGrabKey(IntPtr display, int keycode, uint modifiers, IntPtr window, bool ownerEvents, int pointerMode, int keyboardMode);
+    [DllImport("libX11.so.6")] private static extern int XSync(IntPtr display, bool discard);
+    [DllImport("libXtst.so.6")] private static extern int XTestFakeKeyEvent(IntPtr display, uint keycode, bool press, ulong delay);
+}
