@@ -122,7 +122,8 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
 
         // Both mouse buttons open the same flyout; there is no separate context menu.
         _tray.MouseClick += (_, e) => { if (e.Button is System.Windows.Forms.MouseButtons.Left or System.Windows.Forms.MouseButtons.Right) ToggleFlyout(); };
-        _tray.MouseDoubleClick += (_, e) => { if (e.Button == System.Windows.Forms.MouseButtons.Left) ShowControlPanel(); };
+        // Mono's NotifyIcon never clears its double-click flag, so no MouseClick would follow the first double click.
+        _tray.MouseDoubleClick += (_, e) => { if (e.Button == System.Windows.Forms.MouseButtons.Left) ShowControlPanel(); typeof(NotifyIcon).GetField("double_click", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.SetValue(_tray, false); };
 
         _elapsedTimer.Tick += (_, _) =>
         {
@@ -1456,8 +1457,10 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
         if ((_settings.LanguageOverride ?? "") == (code ?? "")) return;
         _settings.LanguageOverride = code;
         _settings.Save();
+        // Quit's cleanup first: Application.Exit leaves the tray icon to its finalizer, where Mono hangs, and the
+        // hotkeys held until the old process is gone.
         if (await VsUi.ConfirmAsync(Loc.T("CalleVio"), Loc.T("Restart CalleVio now to apply the new language?"), Loc.T("Yes"), Loc.T("No")))
-            System.Windows.Forms.Application.Restart();
+        { ExitThread(); System.Windows.Forms.Application.Restart(); }
     }
 
     // ---- Helpers ------------------------------------------------------------
