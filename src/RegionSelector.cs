@@ -299,11 +299,8 @@ namespace CalleVio.Win
                 // With the hook installed, input comes from MouseProc, so the overlay's own events
                 // would handle it twice.
                 if (_hook != IntPtr.Zero) return;
-                if (e.Button == MouseButtons.Right)
-                {
-                    _finish?.Invoke(null);
-                    return;
-                }
+                // A right press cancels on its release: closing now would leave Mono holding the button.
+                if (e.Button == MouseButtons.Right) return;
     
                 // Converted to screen coordinates, the same space the hook reports.
                 OnHookMouse(WmLButtonDown, PointToScreen(e.Location));
@@ -317,6 +314,12 @@ namespace CalleVio.Win
             protected override void OnMouseUp(MouseEventArgs e)
             {
                 if (_hook != IntPtr.Zero) return;
+                if (e.Button == MouseButtons.Right)
+                {
+                    _finish?.Invoke(null);
+                    return;
+                }
+    
                 OnHookMouse(WmLButtonUp, PointToScreen(e.Location));
             }
     

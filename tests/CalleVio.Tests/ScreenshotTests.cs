@@ -63,6 +63,19 @@ public class ScreenshotTests
         Assert.Equal(before, File.ReadAllBytes(path));
     }
 
+    [Fact]
+    public async Task A_right_click_cancels_the_selection_on_its_release_not_its_press()
+    {
+        var pending = RegionSelector.SelectAsync();   // no mouse hook here: the overlay's own clicks
+        var overlay = Application.OpenForms.Cast<Form>().Last();
+        var right = new MouseEventArgs(MouseButtons.Right, 1, 50, 50, 0);
+        typeof(Control).GetMethod("OnMouseDown", Private)!.Invoke(overlay, new object[] { right });
+        Assert.False(pending.IsCompleted);   // closed on the press, Mono never sees the release
+        typeof(Control).GetMethod("OnMouseUp", Private)!.Invoke(overlay, new object[] { right });
+        Assert.True(overlay.IsDisposed);
+        Assert.Null(await pending);
+    }
+
     [Theory]
     [InlineData(10, 10)]
     [InlineData(0, 3)]
