@@ -36,7 +36,8 @@ static class CaptureFeedback
             if (flash.Opacity <= 0.02)
             {
                 timer.Dispose();
-                flash.Close();
+                // Dispose, not Close: Mono ignores Close on a form that the annotation editor's modal loop disabled.
+                flash.Dispose();
             }
         };
         flash.Show();
