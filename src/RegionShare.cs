@@ -83,7 +83,7 @@ internal sealed class RegionShareFrame
         CaptureArea = area;
         foreach (Side side in Enum.GetValues(typeof(Side)))
         {
-            var edge = new Form
+            var edge = new EdgeForm
             {
                 FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual,
                 ShowInTaskbar = false, TopMost = true, KeyPreview = true, MinimumSize = new Size(1, 1),
