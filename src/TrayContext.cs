@@ -1091,13 +1091,8 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
         };
         if (dlg.ShowDialog() != DialogResult.OK) return;
 
-        // The dialog filter does not stop other file types being typed in, so the type is checked
-        // here as for a drop.
-        if (Path.GetExtension(dlg.FileName).ToLowerInvariant() is not (".mp4" or ".m4v" or ".webm"))
-        {
-            Notify(Loc.T("Can't upload that file"), Loc.T("Drop an .mp4, .m4v, or .webm video."));
-            return;
-        }
+        // The dialog filter does not stop other file types being chosen; only the size is checked
+        // here.
         if (new FileInfo(dlg.FileName).Length > MaxShareBytes)
         {
             Notify(Loc.T("Video too large"), Loc.T("Videos over 2 GB can't be shared."));
