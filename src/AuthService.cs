@@ -58,14 +58,16 @@ internal sealed class AuthService
 
     /// <summary>
     /// Silently checks whether the cached sign-in is still usable (no UI). Returns
-    /// true when the session is alive, false when there is no cached account or the
-    /// refresh token was refused, and null when the check was inconclusive.
+    /// true when the session is alive, false when there is no cached account, and
+    /// null when the silent refresh failed.
     /// </summary>
     public async Task<bool?> ProbeSessionAsync()
     {
         var pca = await GetPcaAsync();
         // Only the first cached account is ever used.
         var account = (await pca.GetAccountsAsync()).FirstOrDefault();
+        // false (no account) is kept distinct from null (refresh failed or inconclusive) so
+        // callers can tell "never signed in" from "session broken".
         if (account is null)
             return false;
         try
@@ -78,7 +80,7 @@ internal sealed class AuthService
         {
             FileLog.Write($"session needs interaction: {ex.ErrorCode}");
             OnAuthEvent?.Invoke("needs_interaction", ex.ErrorCode ?? "");
-            return false;
+            return null;
         }
         catch (MsalException ex)
         {

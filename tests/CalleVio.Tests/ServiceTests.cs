@@ -1,7 +1,9 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Runtime.Serialization;
 using CalleVio.Win;
 
 // Mono runs module initializers on first use without making parallel test threads wait for them.
@@ -52,7 +54,7 @@ public class ServiceTests : IDisposable
     }
 
     [Fact] // J19
-    public async Task Sign_in_renews_silently_and_a_refused_refresh_is_a_dead_session()
+    public async Task Sign_in_renews_silently_a_refused_refresh_keeps_the_session_and_no_cached_account_signs_out()
     {
         var auth = new AuthService();
         await auth.SignOutAsync();
@@ -67,7 +69,25 @@ public class ServiceTests : IDisposable
             Assert.Empty(await new ApiClient(auth).ListMyLinksAsync());
             Assert.True(await auth.ProbeSessionAsync());
             await Task.Delay(3000);
-            Assert.False(await auth.ProbeSessionAsync());
+
+            // The program's session check, with the settings naming the user.
+            var tray = (TrayContext)FormatterServices.GetUninitializedObject(typeof(TrayContext));
+            var settings = Settings.Load();
+            settings.DisplayName = "Jane Doe";
+            Set(tray, "_settings", settings);
+            Set(tray, "_auth", auth);
+            Set(tray, "_signedInAs", "Jane Doe");
+            var context = SynchronizationContext.Current;   // a NotifyIcon installs Windows Forms' own, which no loop pumps here
+            Set(tray, "_tray", new System.Windows.Forms.NotifyIcon());
+            SynchronizationContext.SetSynchronizationContext(context);
+            Func<Task> verify = () => (Task)typeof(TrayContext).GetMethod("VerifySessionAsync", Private)!.Invoke(tray, new object[] { true });
+            await verify();   // the refresh is refused: inconclusive, still signed in
+            Assert.Equal("Jane Doe", typeof(TrayContext).GetField("_signedInAs", Private)!.GetValue(tray));
+            await auth.SignOutAsync();
+            await verify();   // no account left in the token cache
+            Assert.Null(typeof(TrayContext).GetField("_signedInAs", Private)!.GetValue(tray));
+            Assert.Null(Settings.Load().DisplayName);
+            Assert.Contains("Signed out of CalleVio", File.ReadAllText(FileLog.Path));
         }
         finally
         {
@@ -144,6 +164,10 @@ public class ServiceTests : IDisposable
         for (var i = 0; i < 100; i++, Thread.Sleep(100))
             try { http.GetAsync($"http://127.0.0.1:{Port}/_store").Result.Dispose(); return; } catch (AggregateException) { }
     }
+
+    const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+
+    static void Set(object target, string field, object value) => target.GetType().GetField(field, Private)!.SetValue(target, value);
 
     static void Lifetimes(string? token, string? refresh)
     {
