@@ -558,14 +558,10 @@ internal sealed class ControlPanelWindow : Window
         menu.Items.Add(FlyoutItem(Loc.T("Copy Link"), () => CopyText(item.Url)));
         menu.Items.Add(FlyoutItem(Loc.T("Open in Browser"), () => OpenUrl(item.Url)));
         if (item.IsVideo && item.VideoId is null)
-            menu.Items.Add(FlyoutItem(Loc.T("Ask who should watch"), async () =>
+            menu.Items.Add(FlyoutItem(Loc.T("Ask who should watch"), () =>
             {
-                // Reloads afterwards like the row's button, so the row then says "Sent for review".
                 if (SendForReview is not null)
-                {
-                    await SendForReview(item);
-                    await RefreshLibraryAsync();
-                }
+                    _ = SendForReview(item);
             }));
         var moveRoot = new MenuItem { Header = Loc.T("Move to folder") };
         // Passing a null folder id moves the capture out of any folder.
