@@ -385,6 +385,7 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
             _settings.DisplayName = name;
             _settings.Save();
             RefreshUi();
+            _controlPanel?.RefreshSignedIn();
         }
     }
 
