@@ -134,6 +134,10 @@ public class Recorder : IDisposable
         p.Exited += (_, _) => Task.Run(() => OnSegmentExited(seg));
         try { p.Start(); }
         catch (Exception e) { Fail("could not start ffmpeg: " + e.Message); return; }
+        // The native library records inside the program, so its recording ends with the program's process.
+        EventHandler kill = (_, _) => { try { p.Kill(); } catch { } };
+        AppDomain.CurrentDomain.ProcessExit += kill;
+        p.Exited += (_, _) => AppDomain.CurrentDomain.ProcessExit -= kill;
         p.BeginErrorReadLine();
         p.BeginOutputReadLine();
         _segments.Add(seg);
