@@ -422,7 +422,8 @@ bool TryBuildAudience(ViewersBody v, bool isVideo, out Audience? audience, out I
         if (people.FirstOrDefault(p => p.Email.Equals(e, StringComparison.OrdinalIgnoreCase)) is { } p) reached.Add(p.Id);
         else outside.Add(e);
     }
-    foreach (var g in groups.Where(g => g!.IsExclusionList)) reached.ExceptWith(g!.MemberIds);
+    // Exclusion lists (the picker hides them) leave their members out of every assignment, picked or not.
+    foreach (var g in db.People.Groups.Where(g => g.IsExclusionList)) reached.ExceptWith(g.MemberIds);
     audience = new Audience
     {
         IndividualUserIds = userIds, GroupIds = groupIds, CustomerEmails = emails, AskSeenProof = v.AskSeenProof,

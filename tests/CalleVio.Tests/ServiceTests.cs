@@ -45,7 +45,7 @@ public class ServiceTests : IDisposable
         Assert.Contains("\"nope\"", bad.Message);
         var link = await api.AssignViewersAsync(slug, new([(await api.SearchUsersAsync("ana"))[0].Id],
             [(await api.ListGroupsAsync()).Single(g => g.Name == "Sales").Id], ["a@b.example"], AskQuiz: true));
-        Assert.Equal(6, link.AssignmentCount); // Ana, the four in Sales, the outside address
+        Assert.Equal(5, link.AssignmentCount); // Ana, the three in Sales not on leave, the outside address
         var id = link.VideoId!.Value;
         Assert.Equal("pending", (await api.QuizStatusAsync(id)).Status);
         await Assert.ThrowsAsync<InvalidOperationException>(() => api.ConfirmQuizAsync(id, [1], [new("Half?", ["Yes"], 0)]));
