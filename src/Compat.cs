@@ -83,6 +83,5 @@ internal static class Compat
 /// <summary>The non-generic TaskCompletionSource of newer .NET.</summary>
 internal sealed class TaskCompletionSource : TaskCompletionSource<bool>
 {
-    public void SetResult() => SetResult(true);
     public bool TrySetResult() => TrySetResult(true);
 }

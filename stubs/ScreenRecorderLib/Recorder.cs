@@ -31,13 +31,11 @@ public class Recorder : IDisposable
 
     private Recorder(RecorderOptions options) => _options = options;
 
-    public static Recorder CreateRecorder() => new(new RecorderOptions());
     public static Recorder CreateRecorder(RecorderOptions options) => new(options ?? new RecorderOptions());
 
-    public RecorderStatus Status { get; private set; } = RecorderStatus.Idle;
+    private RecorderStatus Status { get; set; } = RecorderStatus.Idle;
     public event EventHandler<RecordingCompleteEventArgs>? OnRecordingComplete;
     public event EventHandler<RecordingFailedEventArgs>? OnRecordingFailed;
-    public event EventHandler<RecordingStatusEventArgs>? OnStatusChanged;
 
     public void Record(string path)
     {
@@ -47,7 +45,7 @@ public class Recorder : IDisposable
             if (Status != RecorderStatus.Idle) return;
             _path = Path.GetFullPath(path);
             _segments.Clear();
-            SetStatus(RecorderStatus.Recording);
+            Status = RecorderStatus.Recording;
             try
             {
                 _inputArgs = BuildArgs();
@@ -65,7 +63,7 @@ public class Recorder : IDisposable
         {
             if (Status != RecorderStatus.Recording) return;
             StopSegment();
-            SetStatus(RecorderStatus.Paused);
+            Status = RecorderStatus.Paused;
         }
     }
 
@@ -74,7 +72,7 @@ public class Recorder : IDisposable
         lock (_gate)
         {
             if (Status != RecorderStatus.Paused) return;
-            SetStatus(RecorderStatus.Recording);
+            Status = RecorderStatus.Recording;
             StartSegment();
         }
     }
@@ -85,7 +83,7 @@ public class Recorder : IDisposable
         {
             if (Status is not (RecorderStatus.Recording or RecorderStatus.Paused)) return;
             StopSegment();
-            SetStatus(RecorderStatus.Finishing);
+            Status = RecorderStatus.Finishing;
         }
         Task.Run(Finish);
     }
@@ -192,7 +190,7 @@ public class Recorder : IDisposable
             if (_disposed) return;
             if (code != 0) { Fail($"joining the recording failed (exit code {code}): {err.Trim()}"); return; }
             var path = _path!;
-            SetStatus(RecorderStatus.Idle);
+            Status = RecorderStatus.Idle;
             Raise(() => OnRecordingComplete?.Invoke(this, new RecordingCompleteEventArgs(path)));
         }
         DeleteDir(_tempDir);
@@ -204,15 +202,8 @@ public class Recorder : IDisposable
         if (_disposed || Status == RecorderStatus.Idle) return;
         Log("recording failed: " + error);
         if (_current is { } seg) { _current = null; seg.StopRequested = true; try { seg.Process.Kill(); } catch { } }
-        var path = _path;
-        SetStatus(RecorderStatus.Idle);
-        Raise(() => OnRecordingFailed?.Invoke(this, new RecordingFailedEventArgs(error, path)));
-    }
-
-    private void SetStatus(RecorderStatus status)
-    {
-        Status = status;
-        Raise(() => OnStatusChanged?.Invoke(this, new RecordingStatusEventArgs(status)));
+        Status = RecorderStatus.Idle;
+        Raise(() => OnRecordingFailed?.Invoke(this, new RecordingFailedEventArgs(error)));
     }
 
     /// <summary>Events are raised in order on a worker thread, like the native library's callbacks.</summary>
@@ -236,7 +227,7 @@ public class Recorder : IDisposable
         bool hardware = _options.VideoEncoderOptions?.IsHardwareEncodingEnabled ?? true;
 
         var a = new StringBuilder("-hide_banner -nostats -loglevel warning ");
-        a.Append($"-f x11grab -thread_queue_size 512 -fpsprobesize 0 -draw_mouse {((source?.IsCursorCaptureEnabled ?? true) ? 1 : 0)} -framerate {fps} -video_size {width}x{height} ");
+        a.Append($"-f x11grab -thread_queue_size 512 -fpsprobesize 0 -draw_mouse 1 -framerate {fps} -video_size {width}x{height} ");
         // The "compatibility engine" passes the offset as options instead of in the display name.
         a.Append(compatibility ? $"-grab_x {rect.X} -grab_y {rect.Y} -i {display} " : $"-i {display}+{rect.X},{rect.Y} ");
 
@@ -244,7 +235,7 @@ public class Recorder : IDisposable
         if (_options.AudioOptions is { IsAudioEnabled: true } ao)
         {
             if (ao.IsInputDeviceEnabled == true && MicInput(ao.AudioInputDevice) is { } mic) audio.Add(mic);
-            if (ao.IsOutputDeviceEnabled == true && MonitorInput(ao.AudioOutputDevice) is { } monitor) audio.Add(monitor);
+            if (ao.IsOutputDeviceEnabled == true && MonitorInput() is { } monitor) audio.Add(monitor);
         }
         foreach (var input in audio) a.Append($"-thread_queue_size 1024 {input} ");
 
@@ -288,13 +279,12 @@ public class Recorder : IDisposable
         return alsa.Count > 0 ? "-f alsa -i default" : null;
     }
 
-    private static string? MonitorInput(string? name)
+    private static string? MonitorInput()
     {
         var monitors = PulseSources()?.Where(s => s.EndsWith(".monitor")).ToList();
         if (monitors is not { Count: > 0 }) return null;
         var defaultSink = RunTool("pactl", "get-default-sink", 3000).Out.Trim() + ".monitor";
-        var pick = monitors.FirstOrDefault(m => m == name || m == name + ".monitor")
-            ?? monitors.FirstOrDefault(m => m == defaultSink) ?? monitors[0];
+        var pick = monitors.FirstOrDefault(m => m == defaultSink) ?? monitors[0];
         return $"-f pulse -i \"{pick}\"";
     }
 

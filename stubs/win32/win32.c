@@ -26,26 +26,20 @@
 #define EXPORT __attribute__((visibility("default")))
 typedef int BOOL;
 
-#define WM_NCLBUTTONDOWN 0x00A1
 #define WM_HOTKEY 0x0312
-#define HTCAPTION 2
 
 /* ------------------------------------------------------------------ X state */
 
 static pthread_mutex_t mu = PTHREAD_MUTEX_INITIALIZER; /* guards everything below */
 static Display *dpy;                                    /* our own X connection */
 static Window root;
-static Atom post_atom, wm_state_atom;
+static Atom post_atom;
 static int (*prev_handler)(Display *, XErrorEvent *);
 static int x_error;                                     /* last error seen on dpy */
 static int wake_pipe[2] = {-1, -1};
 static pthread_t thread;
 static int thread_started;
 static volatile int stop_thread;
-
-/* window being dragged by SendMessage(WM_NCLBUTTONDOWN, HTCAPTION) */
-static Window move_win;
-static int move_x0, move_y0, move_px0, move_py0, move_lastx, move_lasty;
 
 #define MAX_HOTKEYS 64
 static struct hotkey {
@@ -91,24 +85,6 @@ static void post_message(Window w, long msg, long wparam, long lparam)
     XSendEvent(dpy, w, False, NoEventMask, &ev);
 }
 
-/* One step of a window drag: follow the pointer until button 1 is released. */
-static void move_step(void)
-{
-    Window r, c;
-    int px, py, wx, wy;
-    unsigned mask;
-    if (!XQueryPointer(dpy, root, &r, &c, &px, &py, &wx, &wy, &mask) || !(mask & Button1Mask)) {
-        move_win = 0;
-        return;
-    }
-    int x = move_x0 + px - move_px0, y = move_y0 + py - move_py0;
-    if (x != move_lastx || y != move_lasty) {
-        XMoveWindow(dpy, move_win, x, y);
-        move_lastx = x;
-        move_lasty = y;
-    }
-}
-
 static void handle_event(XEvent *ev)
 {
     if (ev->type == KeyPress) {
@@ -140,11 +116,9 @@ static void *event_thread(void *arg)
             XNextEvent(dpy, &ev);
             handle_event(&ev);
         }
-        if (move_win) move_step();
-        int moving = move_win != 0;
         XFlush(dpy);
         pthread_mutex_unlock(&mu);
-        if (poll(p, 2, moving ? 15 : -1) > 0 && (p[1].revents & POLLIN)) {
+        if (poll(p, 2, -1) > 0 && (p[1].revents & POLLIN)) {
             char buf[64];
             if (read(wake_pipe[0], buf, sizeof buf) < 0) { /* nothing */ }
         }
@@ -166,7 +140,6 @@ static int ensure_display(void)
     }
     root = DefaultRootWindow(dpy);
     post_atom = XInternAtom(dpy, "_SWF_PostMessageAtom", False);
-    wm_state_atom = XInternAtom(dpy, "WM_STATE", False);
     prev_handler = XSetErrorHandler(on_x_error);
 
     /* The thread takes no signals: those belong to Mono's threads. */
@@ -352,60 +325,6 @@ EXPORT intptr_t CallNextHookEx(intptr_t hhk, int nCode, intptr_t wParam, intptr_
 EXPORT BOOL SetWindowDisplayAffinity(intptr_t hWnd, unsigned affinity)
 {
     (void)hWnd; (void)affinity;
-    return 0;
-}
-
-/* Mono's pointer grab belongs to Mono's own X connection; the drag below does not need it released. */
-EXPORT BOOL ReleaseCapture(void) { return 1; }
-
-/* The top-level window containing w: the one with WM_STATE, else the child of the root. */
-static Window toplevel_of(Window w)
-{
-    for (int depth = 0; w && depth < 32; depth++) {
-        Atom type = None;
-        int fmt;
-        unsigned long n, after;
-        unsigned char *data = NULL;
-        Window r, parent, *kids = NULL;
-        unsigned nkids;
-        if (XGetWindowProperty(dpy, w, wm_state_atom, 0, 0, False, AnyPropertyType,
-                               &type, &fmt, &n, &after, &data) == Success && data)
-            XFree(data);
-        if (type != None) return w;
-        if (!XQueryTree(dpy, w, &r, &parent, &kids, &nkids)) return 0;
-        if (kids) XFree(kids);
-        if (parent == r) return w;
-        w = parent;
-    }
-    return 0;
-}
-
-/*
- * Only WM_NCLBUTTONDOWN/HTCAPTION (drag a window by its body) is implemented: the event
- * thread moves the window's top level with the pointer until button 1 is released.
- * Returns at once (Windows returns after the drag); everything else returns 0.
- */
-EXPORT int SendMessage(intptr_t hWnd, int msg, int wParam, int lParam)
-{
-    (void)lParam;
-    if (msg != WM_NCLBUTTONDOWN || wParam != HTCAPTION || !hWnd) return 0;
-    pthread_mutex_lock(&mu);
-    if (ensure_display()) {
-        Window top = toplevel_of((Window)hWnd), r, c;
-        int px, py, wx, wy, x, y;
-        unsigned mask, gw, gh, border, depth;
-        if (top && XQueryPointer(dpy, root, &r, &c, &px, &py, &wx, &wy, &mask) && (mask & Button1Mask) &&
-            XGetGeometry(dpy, top, &r, &x, &y, &gw, &gh, &border, &depth) &&
-            XTranslateCoordinates(dpy, top, root, 0, 0, &x, &y, &c)) {
-            move_win = top;
-            move_x0 = move_lastx = x - (int)border;
-            move_y0 = move_lasty = y - (int)border;
-            move_px0 = px;
-            move_py0 = py;
-        }
-    }
-    pthread_mutex_unlock(&mu);
-    wake();
     return 0;
 }
 
