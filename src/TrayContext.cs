@@ -1591,7 +1591,8 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
     protected override void ExitThreadCore()
     {
         // Recording overlays and windows are closed before the tray icon is disposed, so no icon
-        // is left behind.
+        // is left behind. A quit the user chose is not a crash, so a recording's marker goes too.
+        CaptureAttempt.End();
         HideRecordingBorder();
         HideRecordingHud();
         _flyout?.Close();

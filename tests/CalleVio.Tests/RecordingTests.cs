@@ -104,6 +104,16 @@ public class RecordingTests : IDisposable
         Assert.Contains(_said, line => line.StartsWith("Last recording crashed CalleVio") && line.Contains(said));
     }
 
+    [Fact]
+    public void Quitting_during_a_recording_is_not_taken_for_a_crash()
+    {
+        var t = Tray(new Settings(), "Recording");
+        Set(t, "_hotKeys", new HotKeyWindow());
+        CaptureAttempt.Begin(new CaptureAttempt { DeviceName = "D", StartedUtc = DateTime.UtcNow });
+        ((CalleVio.Win.Ui.IFlyoutHost)t).Quit();
+        Assert.Null(CaptureAttempt.ReadPending());
+    }
+
     [Theory]
     [InlineData(2L * 1024 * 1024 * 1024 - 1, false)]
     [InlineData(2L * 1024 * 1024 * 1024, true)]
