@@ -2,7 +2,7 @@
 # Starts CalleVio on this machine: the CalleVio service stand-in on 127.0.0.1 (unless one already
 # answers), a window manager (openbox), a notification area (trayer, reserving its strip) and a
 # compositor (xcompmgr, for the dimmed overlays) when none runs, then the program with its arguments.
-# Headless: xvfb-run -a -s "-screen 0 1280x800x24" ./start.sh
+# Headless: xvfb-run -a -s "-screen 0 1280x800x24 -noreset" ./start.sh
 set -euo pipefail
 root="$(cd "$(dirname "$0")" && pwd)"
 port="${CALLEVIO_PORT:-5080}"
