@@ -37,15 +37,31 @@ internal static class AvaloniaBoot
         var windowsForms = new System.Windows.Forms.WindowsFormsSynchronizationContext();
         SynchronizationContext.SetSynchronizationContext(windowsForms);
         var pump = new System.Windows.Forms.Timer { Interval = 10 };
-        pump.Tick += (_, _) =>
-        {
-            // The slice ends on Avalonia's own timer, so an idle Avalonia loop wakes up for it.
-            var slice = new Avalonia.Threading.DispatcherFrame();
-            Avalonia.Threading.DispatcherTimer.RunOnce(() => slice.Continue = false, TimeSpan.FromMilliseconds(5));
-            Avalonia.Threading.Dispatcher.UIThread.PushFrame(slice);
-            SynchronizationContext.SetSynchronizationContext(windowsForms);
-        };
+        pump.Tick += Slice;
         pump.Start();
+
+        void Slice(object? sender, EventArgs e)
+        {
+            // Mono ticks no timer again while its Tick runs, yet keeps waking up for it, so a
+            // Windows Forms modal loop entered from an Avalonia handler (a file dialog opened from
+            // the flyout) would spin and hold Avalonia still, its windows' last changes unsent,
+            // until it returned. The ticking timer rests for the slice, and a timer of the slice's
+            // own keeps the slices going inside such a loop.
+            var ticking = (System.Windows.Forms.Timer)sender!;
+            ticking.Stop();
+            using var nested = new System.Windows.Forms.Timer { Interval = 10 };
+            nested.Tick += Slice;
+            nested.Start();
+            try
+            {
+                // The slice ends on Avalonia's own timer, so an idle Avalonia loop wakes up for it.
+                var slice = new Avalonia.Threading.DispatcherFrame();
+                Avalonia.Threading.DispatcherTimer.RunOnce(() => slice.Continue = false, TimeSpan.FromMilliseconds(5));
+                Avalonia.Threading.Dispatcher.UIThread.PushFrame(slice);
+                SynchronizationContext.SetSynchronizationContext(windowsForms);
+            }
+            finally { ticking.Start(); }
+        }
     }
 
     private sealed class AvaloniaKeyMessageFilter : System.Windows.Forms.IMessageFilter

@@ -65,6 +65,26 @@ public class TrayTests
     }
 
     [Fact]
+    public void Avalonia_keeps_running_inside_a_modal_dialog_that_one_of_its_handlers_opened()
+    {
+        var context = SynchronizationContext.Current;
+        CalleVio.Win.Ui.AvaloniaBoot.Start();
+        string? closedBy = null;
+        Avalonia.Threading.Dispatcher.UIThread.Post(() =>   // as the flyout's "Upload Video File…" row opens its file dialog
+        {
+            using var dialog = new Form();
+            using var giveUp = new System.Windows.Forms.Timer { Interval = 3000 };
+            giveUp.Tick += (_, _) => { closedBy ??= "timeout"; dialog.Close(); };
+            giveUp.Start();
+            dialog.Shown += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() => { closedBy ??= "Avalonia"; dialog.Close(); });
+            dialog.ShowDialog();
+        });
+        for (var until = DateTime.UtcNow.AddSeconds(10); closedBy is null && DateTime.UtcNow < until; Thread.Sleep(10)) Application.DoEvents();
+        SynchronizationContext.SetSynchronizationContext(context);
+        Assert.Equal("Avalonia", closedBy);
+    }
+
+    [Fact]
     public async Task A_build_not_installed_by_the_installer_is_not_updated_and_a_running_check_says_busy()
     {
         Velopack.VelopackApp.Build().Run();   // as Program.Main does first
