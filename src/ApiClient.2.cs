@@ -165,6 +165,8 @@ internal sealed class ApiClient
             // The timeout on the shared client also bounds this upload, so a file that takes
             // longer than 15 minutes to send is cut off as a transport fault and retried.
             using var response = await Http.SendAsync(request);
+            // A 5xx from the storage is transient: HttpRequestException with its status, which is retried.
+            if ((int)response.StatusCode >= 500) response.EnsureSuccessStatusCode();
             if (!response.IsSuccessStatusCode)
                 throw new InvalidOperationException(Loc.T("Upload failed (HTTP {status}).", ("status", ((int)response.StatusCode).ToString())));
             // The value only satisfies WithTransportRetry's generic signature.

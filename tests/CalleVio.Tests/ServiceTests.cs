@@ -120,8 +120,11 @@ public class ServiceTests : IDisposable
     [InlineData("401 200", 2, null)]
     [InlineData("404", 1, "No such link")]
     [InlineData("500 502 503", 3, "Response status code does not indicate success: 503 (Service Unavailable).")]
-    public async Task Only_transport_faults_and_bare_5xx_are_retried(string script, int requests, string? error)
+    [InlineData("503 200", 2, null, true)]   // the blob upload too
+    public async Task Only_transport_faults_and_bare_5xx_are_retried(string script, int requests, string? error, bool upload = false)
     {
+        var blob = Path.Combine(TestHome.Root, "blob.mp4");
+        File.WriteAllText(blob, "video");
         var replies = new Queue<string>(script.Split(' '));
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
@@ -139,7 +142,8 @@ public class ServiceTests : IDisposable
                 if (replies.Count == 0) return n;
             }
         });
-        Assert.Equal(error, (await Record.ExceptionAsync(() => api.ReserveLinkAsync("video/mp4", "x")))?.Message);
+        Assert.Equal(error, (await Record.ExceptionAsync(() => upload
+            ? api.UploadBlobAsync(blob, $"http://127.0.0.1:{Port}/blob", "video/mp4") : api.ReserveLinkAsync("video/mp4", "x")))?.Message);
         Assert.Equal(requests, await served);
     }
 
