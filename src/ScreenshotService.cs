@@ -16,8 +16,8 @@ namespace CalleVio.Win
             }
     
             // Creates the folder so saving never fails for lack of it. An existing folder is left
-            // as is.
-            Directory.CreateDirectory(Path.GetDirectoryName(filePath)!);
+            // as is; a plain file name means the current folder.
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(filePath))!);
             bitmap.Save(filePath, ImageFormat.Png);
         }
     }

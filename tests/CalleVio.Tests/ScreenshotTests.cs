@@ -64,6 +64,17 @@ public class ScreenshotTests
     }
 
     [Fact]
+    public void A_screenshot_saved_under_a_plain_file_name_lands_in_the_current_folder()
+    {
+        var was = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(TestHome.Root, "cwd")).FullName;
+        try { ScreenshotService.Capture(new Rectangle(0, 0, 20, 10), "plain.png"); }
+        finally { Environment.CurrentDirectory = was; }
+        using var saved = new Bitmap(Path.Combine(TestHome.Root, "cwd", "plain.png"));
+        Assert.Equal(new Size(20, 10), saved.Size);
+    }
+
+    [Fact]
     public async Task A_right_click_cancels_the_selection_on_its_release_not_its_press()
     {
         var pending = RegionSelector.SelectAsync();   // no mouse hook here: the overlay's own clicks
