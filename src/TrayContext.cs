@@ -479,6 +479,9 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
     /// </summary>
     private async void StartAreaRecording()
     {
+        // A start already under way (a full-screen countdown keeps the phase Idle) takes no second
+        // one: no selection opens, and a GIF request's flag goes with it.
+        if (_startingRecording) { _recordingAsGif = false; return; }
         // Entering Selecting first keeps any further hotkey presses out of the Idle branches while
         // the overlay is up.
         SetPhase(Phase.Selecting);
@@ -702,8 +705,9 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
         long size;
         try { size = new FileInfo(path).Length; }
         catch (IOException) { return; }   // caught mid-finalize
-        // Below 2,147,483,648 bytes the tick does nothing.
-        if (size < MaxShareBytes) return;
+        // The stop comes 64 MB short of the ceiling: the recorder writes on until it lands and then
+        // finalizes, and the finished file must stay within the cap to be shared.
+        if (size < MaxShareBytes - 64L * 1024 * 1024) return;
         // Set before stopping so later ticks do not issue a second stop. It resets at the next
         // StartRecording.
         _shareLimitStopIssued = true;
@@ -930,7 +934,9 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
         // cancels.
         RememberScreenshotDelay(delaySeconds);
         SetPhase(Phase.Selecting);
-        var selection = await RegionSelector.SelectAsync();
+        (Screen screen, Rectangle Region)? selection;
+        try { selection = await RegionSelector.SelectAsync(); }
+        catch (Exception e) { SetPhase(Phase.Idle); Notify(Loc.T("Couldn't take screenshot"), e.Message); FileLog.Write($"screenshot failed: {e}"); return; }
         // Cancelled selection returns to idle without creating a file.
         if (selection is not { } sel) { SetPhase(Phase.Idle); return; }
 
@@ -972,7 +978,9 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
     {
         RememberScreenshotDelay(delaySeconds);
         SetPhase(Phase.Selecting);
-        var selection = await RegionSelector.SelectAsync();
+        (Screen screen, Rectangle Region)? selection;
+        try { selection = await RegionSelector.SelectAsync(); }
+        catch (Exception e) { SetPhase(Phase.Idle); Notify(Loc.T("Couldn't copy screenshot"), e.Message); FileLog.Write($"screenshot to clipboard failed: {e}"); return; }
         // Cancelling the selection just returns to idle.
         if (selection is not { } sel) { SetPhase(Phase.Idle); return; }
 
@@ -1016,7 +1024,9 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
         // reachable from the flyout.
         if (_phase != Phase.Idle) return;
         SetPhase(Phase.Selecting);
-        var selection = await RegionSelector.SelectAsync();
+        (Screen screen, Rectangle Region)? selection;
+        try { selection = await RegionSelector.SelectAsync(); }
+        catch (Exception e) { SetPhase(Phase.Idle); Notify(Loc.T("Couldn't read text"), e.Message); FileLog.Write($"screenshot to text failed: {e}"); return; }
         if (selection is not { } sel) { SetPhase(Phase.Idle); return; }
 
         SetPhase(Phase.Processing);

@@ -115,8 +115,8 @@ public class RecordingTests : IDisposable
     }
 
     [Theory]
-    [InlineData(2L * 1024 * 1024 * 1024 - 1, false)]
-    [InlineData(2L * 1024 * 1024 * 1024, true)]
+    [InlineData(2L * 1024 * 1024 * 1024 - 64 * 1024 * 1024 - 1, false)]
+    [InlineData(2L * 1024 * 1024 * 1024 - 64 * 1024 * 1024, true)]   // short of the cap, so the finished file is still shared
     public void A_recording_stops_itself_at_the_2_GB_share_limit(long size, bool stops)
     {
         var t = Tray(new Settings(), "Recording");
@@ -126,6 +126,17 @@ public class RecordingTests : IDisposable
         Call(t, "StopIfAtShareLimit");
         File.Delete(path);
         Assert.Equal(stops, _said.Any(line => line.StartsWith("Recording stopped at the 2 GB limit")));
+    }
+
+    [Fact]
+    public void A_GIF_asked_for_during_a_full_screen_countdown_opens_no_selection_and_leaves_no_GIF_flag()
+    {
+        var t = Tray(new Settings());
+        Set(t, "_startingRecording", true);   // the countdown keeps the phase Idle
+        Call(t, "StartGifRecording");
+        RegionSelector.CancelPending();
+        Assert.Equal("Idle", Get(t, "_phase")!.ToString());
+        Assert.False((bool)Get(t, "_recordingAsGif")!);
     }
 
     [Fact]
