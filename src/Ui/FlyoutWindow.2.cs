@@ -18,6 +18,7 @@ internal sealed class FlyoutWindow : Window
     private Page _page;
     private System.Drawing.Point _anchor;
     private TextBlock? _elapsedText;
+    private DateTime _deactivatedAt;
 
     public FlyoutWindow(IFlyoutHost host)
     {
@@ -36,8 +37,8 @@ internal sealed class FlyoutWindow : Window
         Background = Brushes.Transparent;
         if (Loc.IsRtl) FlowDirection = FlowDirection.RightToLeft;
 
-        // Clicking anywhere else dismisses the flyout, like a menu.
-        Deactivated += (_, _) => Hide();
+        // Clicking anywhere else dismisses the flyout, like a menu. The time is kept for Toggle.
+        Deactivated += (_, _) => { Hide(); _deactivatedAt = DateTime.UtcNow; };
         KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.Escape) Hide(); };
         // Corner rounding is applied once the native window exists.
         Opened += (_, _) => Win32Ui.RoundCorners(this);
@@ -52,8 +53,8 @@ internal sealed class FlyoutWindow : Window
     public void Toggle()
     {
         // Toggle alternates with the window's visibility, so a second tray click closes the
-        // flyout.
-        if (IsVisible) { Hide(); return; }
+        // flyout. That click deactivates the flyout first, which has just hidden it.
+        if (IsVisible || DateTime.UtcNow - _deactivatedAt < TimeSpan.FromMilliseconds(500)) { Hide(); return; }
         _page = Page.Main;                       // always open on the main page
         // The cursor at toggle time stands in for the tray icon's position; it picks both the
         // screen and the anchor point.
