@@ -98,8 +98,9 @@ internal sealed class ViewerPickerDialog : Form
 
         _search = new TextBox { Width = fieldWidth };
         // Restarting the timer on each keystroke means a search runs only after 300 ms of no
-        // typing.
-        _search.TextChanged += (_, _) => { _debounce.Stop(); _debounce.Start(); };
+        // typing. The old text's results go at once, and a reply still on its way for it is
+        // dropped, so Enter never adds a person from a query that is no longer typed.
+        _search.TextChanged += (_, _) => { _searchVersion++; _results.Items.Clear(); _debounce.Stop(); _debounce.Start(); };
         _search.KeyDown += (_, e) =>
         {
             // Down arrow hands the keyboard to the result list.

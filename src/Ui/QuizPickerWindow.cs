@@ -72,18 +72,20 @@ internal sealed class QuizPickerWindow : Window
         {
             var options = optionBoxes.Select(i => (i.Text ?? "").Trim()).Where(s => s.Length > 0).ToList();
             var text = (draftText.Text ?? "").Trim();
-            // Blank choices are dropped before the check, so the selected index refers to the
-            // compacted list. With only Choice 1 and Choice 3 filled, options holds 2 entries, and
-            // "Choice 3 is correct" (index 2) is rejected.
-            if (text.Length == 0 || options.Count < 2 ||
-                correct.SelectedIndex < 0 || correct.SelectedIndex >= options.Count)
+            // Blank choices are dropped before the check, so the marked choice is counted among the
+            // filled ones only: with Choice 1, 3 and 4 filled, "Choice 3 is correct" is index 1. A
+            // blank choice marked correct is rejected.
+            var marked = correct.SelectedIndex;
+            var correctIndex = marked >= 0 && (optionBoxes[marked].Text ?? "").Trim().Length > 0
+                ? optionBoxes.Take(marked).Count(b => (b.Text ?? "").Trim().Length > 0) : -1;
+            if (text.Length == 0 || options.Count < 2 || correctIndex < 0)
             {
                 _message.Text = Loc.T("Each question needs text, at least two choices, and a marked correct answer.");
                 return;
             }
             // Custom drafts are kept only in memory and are sent with the next confirm. The Closed
             // auto-confirm never includes them.
-            _custom.Add(new QuizDraft(text, options, correct.SelectedIndex));
+            _custom.Add(new QuizDraft(text, options, correctIndex));
             _list.Children.Add(new TextBlock { Text = Loc.T("Yours: {question}", ("question", text)) });
             draftText.Text = "";
             foreach (var box in optionBoxes) box.Text = "";
@@ -107,7 +109,8 @@ internal sealed class QuizPickerWindow : Window
         _send.IsVisible = false;
         // autoConfirm is true only while still pending. The user is accepting picks they have not
         // seen yet.
-        _useAi.Click += async (_, _) => await ConfirmAsync(useRecommended: true, autoConfirm: _status == "pending");
+        // A failed quiz turns this into Done, which only closes.
+        _useAi.Click += async (_, _) => { if (_status != "failed") await ConfirmAsync(useRecommended: true, autoConfirm: _status == "pending"); };
         _send.Click += async (_, _) => await ConfirmAsync(useRecommended: false, autoConfirm: false);
 
         // AI's picks live ON this screen (matching the Mac sheet). The picks

@@ -67,7 +67,9 @@ internal sealed class ViewerPickerWindow : Window
             Width = page
         };
         // Restarting the timer on every change delays the search until typing pauses for 300 ms.
-        _search.TextChanged += (_, _) => { _debounce.Stop(); _debounce.Start(); };
+        // The old text's results go at once, and a reply still on its way for it is dropped, so
+        // Enter never adds a person from a query that is no longer typed.
+        _search.TextChanged += (_, _) => { _searchVersion++; _results.Items.Clear(); _debounce.Stop(); _debounce.Start(); };
 
         _results = new ListBox { Width = page, Height = 220 };
         _results.DoubleTapped += (_, _) => AddSelected();
@@ -127,7 +129,7 @@ internal sealed class ViewerPickerWindow : Window
         _quizHint = VsTheme.Hint(Loc.T("Questions are written after the video is transcribed. You'll pick which to keep in the next step — they aren't ready yet."));
         _quizHint.IsVisible = false;
         _quizHint.MaxWidth = 776;
-        _askQuiz.IsCheckedChanged += (_, _) => _quizHint.IsVisible = _askQuiz.IsChecked == true;
+        _askQuiz.IsCheckedChanged += (_, _) => _quizHint.IsVisible = _questionCount.IsVisible = _askQuiz.IsChecked == true;
 
         // Flows under the two columns and wraps within the window's width.
         _status = VsTheme.Hint(Loc.T("Double-click a name to add or remove it."));
@@ -165,7 +167,13 @@ internal sealed class ViewerPickerWindow : Window
         {
             Content = new StackPanel
             {
-                Children = { hint, columns, _seenProof, _notifyOnStart, _askQuiz, _quizHint, _status }
+                Children =
+                {
+                    hint, columns, _seenProof, _notifyOnStart,
+                    // The question count sits beside the quiz option and shows with it.
+                    new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8, Children = { _askQuiz, _questionCount } },
+                    _quizHint, _status,
+                }
             },
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto

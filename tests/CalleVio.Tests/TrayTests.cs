@@ -2,7 +2,9 @@ using System.Drawing;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
+using Av = Avalonia.Controls;
 using CalleVio.Win;
+using CalleVio.Win.Ui;
 using Microsoft.Win32;
 using static CalleVio.Win.HotKeyWindow;
 
@@ -82,6 +84,77 @@ public class TrayTests
         for (var until = DateTime.UtcNow.AddSeconds(10); closedBy is null && DateTime.UtcNow < until; Thread.Sleep(10)) Application.DoEvents();
         SynchronizationContext.SetSynchronizationContext(context);
         Assert.Equal("Avalonia", closedBy);
+    }
+
+    [Fact] // J17
+    public void The_picker_shows_the_question_count_with_the_quiz_and_no_results_of_an_older_query()
+    {
+        var ana = new DirectoryUser(Guid.NewGuid(), "Ana Calderón", "ana.calderon@northwind.example");
+        var late = new TaskCompletionSource<List<DirectoryUser>>();
+        var (countShown, staleAfterTyping, staleAfterLateReply) = OnAvalonia(async () =>
+        {
+            var picker = new ViewerPickerWindow(q => q == "an" ? Task.FromResult(new List<DirectoryUser> { ana }) : late.Task,
+                () => Task.FromResult(new List<VideoGroup>()), "Demo");
+            ((Av.CheckBox)Field(picker, "_askQuiz")).IsChecked = true;
+            var count = (Av.ComboBox)Field(picker, "_questionCount");
+            var search = (Av.TextBox)Field(picker, "_search");
+            var results = (Av.ListBox)Field(picker, "_results");
+            search.Text = "an";
+            await Search(picker);
+            search.Text = "hana";   // typed on; Enter now must not find Ana on top
+            await Settle();
+            var stale = results.Items.Count;
+            var pending = Search(picker);
+            search.Text = "hanako";
+            await Settle();
+            late.SetResult([ana]);   // the reply for "hana" arrives after the text moved on
+            await pending;
+            return (count.IsVisible && count.Parent is not null, stale, results.Items.Count);
+        });
+        Assert.True(countShown);
+        Assert.Equal(0, staleAfterTyping);
+        Assert.Equal(0, staleAfterLateReply);
+    }
+
+    [Fact] // J18
+    public void An_own_question_keeps_the_marked_choice_when_an_earlier_one_is_blank()
+    {
+        var draft = OnAvalonia(() =>
+        {
+            var quiz = new QuizPickerWindow(new ApiClient(new AuthService()), 1);
+            var panel = (Av.StackPanel)Field(quiz, "_customPanel");
+            var boxes = panel.Children.OfType<Av.TextBox>().ToArray();
+            boxes[0].Text = "Which colour is the sky?";
+            boxes[1].Text = "Green";
+            boxes[3].Text = "Blue";
+            boxes[4].Text = "Red";
+            panel.Children.OfType<Av.ComboBox>().Single().SelectedIndex = 2;   // "Choice 3 is correct", Choice 2 blank
+            panel.Children.OfType<Av.Button>().Single().RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Av.Button.ClickEvent));
+            return Task.FromResult(((List<QuizDraft>)Field(quiz, "_custom")).Single());
+        });
+        Assert.Equal(new[] { "Green", "Blue", "Red" }, draft.Options);
+        Assert.Equal(1, draft.CorrectIndex);
+    }
+
+    private static object Field(object o, string name) =>
+        o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
+
+    private static Task Search(ViewerPickerWindow picker) =>
+        (Task)typeof(ViewerPickerWindow).GetMethod("SearchAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(picker, null)!;
+
+    private static async Task Settle() => await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => { }, Avalonia.Threading.DispatcherPriority.Background);
+
+    // Mono's Windows Forms runs timers only on the thread that first used it, and Avalonia stays on the thread it
+    // started on: the Avalonia windows are driven from this class, whose tests run there.
+    private static T OnAvalonia<T>(Func<Task<T>> work)
+    {
+        var context = SynchronizationContext.Current;
+        AvaloniaBoot.Start();
+        Task<T>? task = null;
+        Avalonia.Threading.Dispatcher.UIThread.Post(() => task = work());
+        for (var until = DateTime.UtcNow.AddSeconds(10); task is not { IsCompleted: true } && DateTime.UtcNow < until; Thread.Sleep(10)) Application.DoEvents();
+        SynchronizationContext.SetSynchronizationContext(context);
+        return task!.Result;
     }
 
     [Fact]
