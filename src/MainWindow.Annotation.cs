@@ -304,10 +304,11 @@ internal sealed class AnnotationForm : Form
 
     private void Undo()
     {
-        // A label still being typed is discarded, not committed, so Undo never removes an earlier
-        // mark in its place.
+        // A label still being typed is discarded, not committed, and is all that this Undo removes,
+        // so Undo never removes an earlier mark in its place.
+        var typing = _editingText != null;
         CancelTextEdit();
-        if (_annotations.Count > 0)
+        if (!typing && _annotations.Count > 0)
         {
             _annotations.RemoveAt(_annotations.Count - 1);
             _canvas.Invalidate();
@@ -404,11 +405,11 @@ internal sealed class AnnotationForm : Form
         g.SmoothingMode = SmoothingMode.AntiAlias;
         foreach (var annotation in _annotations)
         {
-            Draw(g, annotation, _dpi);
+            Draw(g, annotation, 1, _dpi);
         }
         // The shape being dragged is drawn last, above the committed marks, and is added to the
         // list only on mouse-up.
-        if (_draft != null) Draw(g, _draft, _dpi);
+        if (_draft != null) Draw(g, _draft, 1, _dpi);
     }
 
     private Bitmap Flatten(Bitmap original)
@@ -421,17 +422,17 @@ internal sealed class AnnotationForm : Form
         g.DrawImage(original, 0, 0, original.Width, original.Height);
         g.SmoothingMode = SmoothingMode.AntiAlias;
         // Converts display coordinates back to image pixels. A 3000-px-wide image shown at 1182 px
-        // gives about 2.54. Draw multiplies both positions and stroke and font sizes by the factor
-        // it is given.
+        // gives about 2.54. Draw multiplies positions (already physical pixels) by the first factor
+        // and stroke and font sizes by the second, which also carries the DPI.
         var scale = original.Width / _displaySize.Width;
         foreach (var annotation in _annotations)
         {
-            Draw(g, annotation, scale * _dpi);
+            Draw(g, annotation, scale, scale * _dpi);
         }
         return bitmap;
     }
 
-    private static void Draw(Graphics g, Annotation annotation, float scale)
+    private static void Draw(Graphics g, Annotation annotation, float scale, float sizeScale)
     {
         var start = new PointF(annotation.Start.X * scale, annotation.Start.Y * scale);
         var end = new PointF(annotation.End.X * scale, annotation.End.Y * scale);
@@ -439,7 +440,7 @@ internal sealed class AnnotationForm : Form
         var rect = RectangleF.FromLTRB(
             Math.Min(start.X, end.X), Math.Min(start.Y, end.Y),
             Math.Max(start.X, end.X), Math.Max(start.Y, end.Y));
-        var width = StrokeWidth * scale;
+        var width = StrokeWidth * sizeScale;
 
         switch (annotation.Tool)
         {
@@ -474,13 +475,13 @@ internal sealed class AnnotationForm : Form
                 break;
             case Tool.Text:
                 using (var font = new Font(SystemFonts.DefaultFont.FontFamily,
-                    TextSize * scale, FontStyle.Bold, GraphicsUnit.Pixel))
+                    TextSize * sizeScale, FontStyle.Bold, GraphicsUnit.Pixel))
                 using (var shadow = new SolidBrush(Color.FromArgb(150, Color.Black)))
                 using (var fill = new SolidBrush(annotation.Color))
                 {
                     // The translucent black copy is drawn first, offset by one scaled pixel, so
                     // the coloured text sits on top of a shadow and stays readable on light areas.
-                    g.DrawString(annotation.Text, font, shadow, start.X + 1 * scale, start.Y + 1 * scale);
+                    g.DrawString(annotation.Text, font, shadow, start.X + 1 * sizeScale, start.Y + 1 * sizeScale);
                     g.DrawString(annotation.Text, font, fill, start.X, start.Y);
                 }
                 break;
