@@ -618,8 +618,9 @@ internal sealed class ControlPanelWindow : Window
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     // By the time the download finishes, the row may have been dropped by a
-                    // re-render. An image is only set on a frame that is still in the visual tree.
-                    if (!frame.IsAttachedToVisualTree()) return;
+                    // re-render. An image is only set on a frame that is still in the visual tree;
+                    // a dropped row's bitmap is released.
+                    if (!frame.IsAttachedToVisualTree()) { bmp.Dispose(); return; }
                     frame.Child = new Image { Source = bmp, Stretch = Avalonia.Media.Stretch.UniformToFill };
                 });
             }
@@ -641,7 +642,8 @@ internal sealed class ControlPanelWindow : Window
         await _durationGate.WaitAsync();
         try
         {
-            var player = new Windows.Media.Playback.MediaPlayer { AutoPlay = false };
+            // Disposed on every path, a timeout or a failed source included.
+            using var player = new Windows.Media.Playback.MediaPlayer { AutoPlay = false };
             var opened = new TaskCompletionSource<TimeSpan?>();
             player.MediaOpened += (_, _) => opened.TrySetResult(player.PlaybackSession.NaturalDuration);
             player.MediaFailed += (_, _) => opened.TrySetResult(null);
