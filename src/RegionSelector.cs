@@ -24,6 +24,7 @@ namespace CalleVio.Win
         private const int WmLButtonDown = 0x0201;
         private const int WmLButtonUp = 0x0202;
         private const int WmRButtonDown = 0x0204;
+        private const int WmRButtonUp = 0x0205;
     
         private delegate nint LowLevelMouseProc(int nCode, nint wParam, nint lParam);
     
@@ -164,9 +165,9 @@ namespace CalleVio.Win
                     {
                     }
     
-                    // Moves still pass through so the cursor keeps moving. Button presses return
-                    // nonzero so they never reach the windows below.
-                    if (msg is WmLButtonDown or WmLButtonUp or WmRButtonDown)
+                    // Moves still pass through so the cursor keeps moving. Button presses and
+                    // releases return nonzero so they never reach the windows below.
+                    if (msg is WmLButtonDown or WmLButtonUp or WmRButtonDown or WmRButtonUp)
                     {
                         return 1; // swallow interaction with the desktop underneath the overlay
                     }
@@ -183,7 +184,8 @@ namespace CalleVio.Win
     
             switch (msg)
             {
-                case WmRButtonDown:
+                // A right click cancels on its release, so the hook is still there to swallow it.
+                case WmRButtonUp:
                     _finish(null);
                     break;
                 case WmLButtonDown:
