@@ -17,6 +17,9 @@ static class CaptureFeedback
     [DllImport("gdi32.dll")]
     private static extern IntPtr CreateRoundRectRgn(int left, int top, int right, int bottom, int width, int height);
 
+    [DllImport("gdi32.dll")]
+    private static extern bool DeleteObject(IntPtr handle);
+
     /// <summary>
     /// Starts at 0.75 opacity and loses 0.08 every 30 ms, so it closes after about ten ticks,
     /// roughly 300 ms.
@@ -159,7 +162,10 @@ static class CaptureFeedback
                 if (_active == this) _active = null;
             };
             Show();
-            Region = Region.FromHrgn(CreateRoundRectRgn(0, 0, Width, Height, 16, 16));
+            // Region.FromHrgn copies the region, so its handle is deleted after it.
+            var rounded = CreateRoundRectRgn(0, 0, Width, Height, 16, 16);
+            Region = Region.FromHrgn(rounded);
+            DeleteObject(rounded);
             _timer = new System.Windows.Forms.Timer { Interval = holdMs };
             _timer.Tick += (_, _) =>
             {

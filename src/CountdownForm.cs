@@ -25,6 +25,9 @@ internal sealed class CountdownForm : Form
     [DllImport("gdi32.dll")]
     private static extern IntPtr CreateEllipticRgn(int left, int top, int right, int bottom);
 
+    [DllImport("gdi32.dll")]
+    private static extern bool DeleteObject(IntPtr handle);
+
     [DllImport("user32.dll")]
     private static extern bool RegisterHotKey(IntPtr hWnd, int id, uint fsModifiers, uint vk);
 
@@ -112,7 +115,10 @@ internal sealed class CountdownForm : Form
                 _area.Left + (_area.Width - _diameter) / 2,
                 _area.Top + (_area.Height - _diameter) / 2,
                 _diameter, _diameter);
-        Region = Region.FromHrgn(CreateEllipticRgn(0, 0, _diameter, _diameter));
+        // Region.FromHrgn copies the region, so its handle is deleted after it.
+        var circle = CreateEllipticRgn(0, 0, _diameter, _diameter);
+        Region = Region.FromHrgn(circle);
+        DeleteObject(circle);
     }
 
     protected override void OnPaint(PaintEventArgs e)

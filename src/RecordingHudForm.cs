@@ -25,6 +25,9 @@ internal sealed class RecordingHudForm : Form
     [DllImport("gdi32.dll")]
     private static extern nint CreateRoundRectRgn(int left, int top, int right, int bottom, int width, int height);
 
+    [DllImport("gdi32.dll")]
+    private static extern bool DeleteObject(nint handle);
+
     // WM_DPICHANGED: swallowed, the layout below is already in device pixels.
     private const int WmDpiChanged = 0x02E0;
 
@@ -213,7 +216,11 @@ internal sealed class RecordingHudForm : Form
         if (IsHandleCreated && Width > 0 && Height > 0)
         {
             var r = LogicalToDeviceUnits(20);
-            Region = Region.FromHrgn(CreateRoundRectRgn(0, 0, Width, Height, r, r));
+            // Region.FromHrgn copies the region, so its handle is deleted after it; setting Region
+            // disposes the previous one.
+            var pill = CreateRoundRectRgn(0, 0, Width, Height, r, r);
+            Region = Region.FromHrgn(pill);
+            DeleteObject(pill);
         }
     }
 

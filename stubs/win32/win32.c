@@ -10,7 +10,8 @@
  * reads the KeyPress events and posts WM_HOTKEY to the registered window through
  * Mono's "_SWF_PostMessageAtom" ClientMessage, which Mono's X11 driver turns into a
  * message for that window's WndProc.
- * Regions: gdi32 regions are libgdiplus GpRegion* (Mono's Region.FromHrgn clones one).
+ * Regions: gdi32 regions are libgdiplus GpRegion* (Mono's Region.FromHrgn clones one;
+ * DeleteObject frees it).
  */
 #include <X11/Xlib.h>
 #include <X11/keysym.h>
@@ -401,6 +402,7 @@ static int (*gp_AddPathEllipse)(void *path, float x, float y, float w, float h);
 static int (*gp_AddPathRectangle)(void *path, float x, float y, float w, float h);
 static int (*gp_ClosePathFigure)(void *path);
 static int (*gp_CreateRegionPath)(void *path, void **region);
+static int (*gp_DeleteRegion)(void *region);
 
 static void gp_load(void)
 {
@@ -413,8 +415,9 @@ static void gp_load(void)
     *(void **)&gp_AddPathRectangle = dlsym(lib, "GdipAddPathRectangle");
     *(void **)&gp_ClosePathFigure = dlsym(lib, "GdipClosePathFigure");
     *(void **)&gp_CreateRegionPath = dlsym(lib, "GdipCreateRegionPath");
+    *(void **)&gp_DeleteRegion = dlsym(lib, "GdipDeleteRegion");
     if (gp_DeletePath && gp_AddPathArc && gp_AddPathEllipse && gp_AddPathRectangle &&
-        gp_ClosePathFigure && gp_CreateRegionPath)
+        gp_ClosePathFigure && gp_CreateRegionPath && gp_DeleteRegion)
         *(void **)&gp_CreatePath = dlsym(lib, "GdipCreatePath"); /* set last: marks success */
 }
 
@@ -469,4 +472,11 @@ EXPORT intptr_t CreateEllipticRgn(int left, int top, int right, int bottom)
     int a[4] = {left, top, right, bottom};
     normalize(a);
     return region_from(add_ellipse, a);
+}
+
+/* The only GDI objects handed out here are regions. */
+EXPORT BOOL DeleteObject(intptr_t obj)
+{
+    pthread_once(&gp_once, gp_load);
+    return obj && gp_CreatePath && gp_DeleteRegion((void *)obj) == 0;
 }
