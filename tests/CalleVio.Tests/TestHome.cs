@@ -10,7 +10,34 @@ namespace CalleVio.Tests;
 /// class reaching Config first never does; xunit builds its framework before any test runs.</summary>
 public sealed class HomeFirst : XunitTestFramework
 {
-    public HomeFirst(IMessageSink sink) : base(sink) => TestHome.Init();
+    public HomeFirst(IMessageSink sink) : base(sink)
+    {
+        TestHome.Init();
+        UiThread.Start();
+    }
+}
+
+/// <summary>The thread that Windows Forms is first used on, as the program's main thread: under Mono the other
+/// threads' Windows Forms timers run only while it pumps. Avalonia is started and driven there.</summary>
+internal static class UiThread
+{
+    private static Thread? _loop;
+
+    public static void Start()
+    {
+        if (_loop != null) return;
+        using var ready = new ManualResetEventSlim();
+        _loop = new Thread(() => { CalleVio.Win.Ui.AvaloniaBoot.Start(); ready.Set(); System.Windows.Forms.Application.Run(); }) { IsBackground = true };
+        _loop.Start();
+        ready.Wait();
+    }
+
+    public static T Run<T>(Func<Task<T>> work)
+    {
+        var task = Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(work);
+        Assert.True(task.Wait(TimeSpan.FromSeconds(10)), "Avalonia's thread did not answer");
+        return task.Result;
+    }
 }
 
 /// <summary>Points the program's data and captures folders at a fresh temp folder before anything reads them.</summary>

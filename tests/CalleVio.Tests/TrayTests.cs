@@ -69,20 +69,17 @@ public class TrayTests
     [Fact]
     public void Avalonia_keeps_running_inside_a_modal_dialog_that_one_of_its_handlers_opened()
     {
-        var context = SynchronizationContext.Current;
-        CalleVio.Win.Ui.AvaloniaBoot.Start();
-        string? closedBy = null;
-        Avalonia.Threading.Dispatcher.UIThread.Post(() =>   // as the flyout's "Upload Video File…" row opens its file dialog
+        var closedBy = UiThread.Run(() =>   // as the flyout's "Upload Video File…" row opens its file dialog
         {
+            string? by = null;
             using var dialog = new Form();
             using var giveUp = new System.Windows.Forms.Timer { Interval = 3000 };
-            giveUp.Tick += (_, _) => { closedBy ??= "timeout"; dialog.Close(); };
+            giveUp.Tick += (_, _) => { by ??= "timeout"; dialog.Close(); };
             giveUp.Start();
-            dialog.Shown += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() => { closedBy ??= "Avalonia"; dialog.Close(); });
+            dialog.Shown += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() => { by ??= "Avalonia"; dialog.Close(); });
             dialog.ShowDialog();
+            return Task.FromResult(by);
         });
-        for (var until = DateTime.UtcNow.AddSeconds(10); closedBy is null && DateTime.UtcNow < until; Thread.Sleep(10)) Application.DoEvents();
-        SynchronizationContext.SetSynchronizationContext(context);
         Assert.Equal("Avalonia", closedBy);
     }
 
@@ -91,7 +88,7 @@ public class TrayTests
     {
         var ana = new DirectoryUser(Guid.NewGuid(), "Ana Calderón", "ana.calderon@northwind.example");
         var late = new TaskCompletionSource<List<DirectoryUser>>();
-        var (countShown, staleAfterTyping, staleAfterLateReply) = OnAvalonia(async () =>
+        var (countShown, staleAfterTyping, staleAfterLateReply) = UiThread.Run(async () =>
         {
             var picker = new ViewerPickerWindow(q => q == "an" ? Task.FromResult(new List<DirectoryUser> { ana }) : late.Task,
                 () => Task.FromResult(new List<VideoGroup>()), "Demo");
@@ -119,7 +116,7 @@ public class TrayTests
     [Fact] // J18
     public void An_own_question_keeps_the_marked_choice_when_an_earlier_one_is_blank()
     {
-        var draft = OnAvalonia(() =>
+        var draft = UiThread.Run(() =>
         {
             var quiz = new QuizPickerWindow(new ApiClient(new AuthService()), 1);
             var panel = (Av.StackPanel)Field(quiz, "_customPanel");
@@ -143,19 +140,6 @@ public class TrayTests
         (Task)typeof(ViewerPickerWindow).GetMethod("SearchAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(picker, null)!;
 
     private static async Task Settle() => await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => { }, Avalonia.Threading.DispatcherPriority.Background);
-
-    // Mono's Windows Forms runs timers only on the thread that first used it, and Avalonia stays on the thread it
-    // started on: the Avalonia windows are driven from this class, whose tests run there.
-    private static T OnAvalonia<T>(Func<Task<T>> work)
-    {
-        var context = SynchronizationContext.Current;
-        AvaloniaBoot.Start();
-        Task<T>? task = null;
-        Avalonia.Threading.Dispatcher.UIThread.Post(() => task = work());
-        for (var until = DateTime.UtcNow.AddSeconds(10); task is not { IsCompleted: true } && DateTime.UtcNow < until; Thread.Sleep(10)) Application.DoEvents();
-        SynchronizationContext.SetSynchronizationContext(context);
-        return task!.Result;
-    }
 
     [Fact]
     public async Task A_build_not_installed_by_the_installer_is_not_updated_and_a_running_check_says_busy()
