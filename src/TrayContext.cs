@@ -174,7 +174,7 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
         // Runs after the tray icon exists, because recovery reports itself through a balloon.
         RecoverFromCaptureCrash();
 
-        // callevio:// recording hand-off (H26): this instance also handles links meant for a running one.
+        // callevio:// recording hand-off: this instance also handles links meant for a running one.
         ProtocolActivation.Register();
         WatchProtocolFile();
         var protocolBoot = new System.Windows.Forms.Timer { Interval = 700 };
@@ -205,7 +205,7 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
     }
 
     /// <summary>
-    /// Another callevio:// invocation (a browser click, H26) hands over its URL and exits. If we're the
+    /// Another callevio:// invocation (a browser click) hands over its URL and exits. If we're the
     /// instance running, we catch it ourselves: watch the data folder for the hand-off file, and handle
     /// our own argv on boot (covers the race where the protocol process arrived before this one).
     /// </summary>
@@ -409,7 +409,7 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
     }
 
     /// <summary>
-    /// Region Share (H42) runs as its own process so its overlay and drag feel exactly like a native
+    /// Region Share runs as its own process so its overlay and drag feel exactly like a native
     /// selection (drawing it inside CalleVio's process read as slow/wobbly). The child is a normal
     /// --region-share launch.
     /// </summary>
@@ -880,7 +880,7 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
         _controlPanel.Reveal();
     }
 
-    // ---- Hotkey customization (H8) ------------------------------------------
+    // ---- Hotkey customization -----------------------------------------------
 
     private async void CustomizeHotKeys()
     {
@@ -907,7 +907,7 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
                 Loc.T("{hotkeys} couldn't be registered — another app owns that combination. Pick a different one under Customize Hotkeys.", ("hotkeys", string.Join(", ", failed.Select(HotKeyCombos.TitleFor)))));
     }
 
-    /// <summary>Remember a delay actually used, so a later plain Screenshot reuses it (H18).</summary>
+    /// <summary>Remember a delay actually used, so a later plain Screenshot reuses it.</summary>
     private void RememberScreenshotDelay(int delaySeconds)
     {
         // Zero or negative (no delay) and an unchanged value are not saved.
@@ -925,8 +925,8 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
 
 
     /// <summary>
-    /// Open the drag selector, annotate the saved PNG if requested, and upload it (H21). A positive
-    /// delaySeconds (H20) shows a countdown on the selected area before capturing.
+    /// Open the drag selector, annotate the saved PNG if requested, and upload it. A positive
+    /// delaySeconds shows a countdown on the selected area before capturing.
     /// </summary>
     private async void TakeScreenshot(int delaySeconds = 0, bool forceAnnotate = false)
     {
@@ -971,7 +971,7 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
     }
 
     /// <summary>
-    /// Select an area, capture it to a PNG, and copy to the clipboard (H20). Optionally lets the user
+    /// Select an area, capture it to a PNG, and copy to the clipboard. Optionally lets the user
     /// annotate the default-named shot before copying.
     /// </summary>
     private async void TakeScreenshotToClipboard(int delaySeconds = 0)
@@ -1068,7 +1068,7 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
 
     // ---- Upload existing video -----------------------------------------------
 
-    /// <summary>Publish a video file dropped on the Control Panel (H22).</summary>
+    /// <summary>Publish a video file dropped on the Control Panel.</summary>
     private void UploadDroppedVideo(string path)
     {
         // A drop is ignored outside Idle or when the path is not an existing file, such as a
@@ -1277,7 +1277,7 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
         }
         catch (UpdateRequiredException)
         {
-            // The server refused: this app version is out of support (H38b). Same keep-the-file
+            // The server refused: this app version is out of support. Same keep-the-file
             // messaging as the plan limit, but installing the update is the fix.
             SetPhase(Phase.Idle);
             FileLog.Write("publish blocked: app version update required");

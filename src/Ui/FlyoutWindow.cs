@@ -7,7 +7,7 @@ using Hk = CalleVio.Win.HotKeyWindow.HotKeyAction;
 namespace CalleVio.Win.Ui;
 
 /// <summary>
-/// The menu-bar flyout (plan: an Avalonia-backed window sized to its content, anchored under
+/// The menu-bar flyout (an Avalonia-backed window sized to its content, anchored under
 /// the notification-area icon). Shown/hidden rather than created repeatedly; rebuilt by the
 /// host on every phase change via <see cref="Refresh"/>.
 /// </summary>

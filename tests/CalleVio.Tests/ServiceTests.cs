@@ -27,7 +27,7 @@ public class ServiceTests : IDisposable
 
     public void Dispose() { server?.Kill(); server?.WaitForExit(); }
 
-    [Fact] // J15, J16
+    [Fact]
     public async Task A_shared_video_is_listed_with_its_length_poster_and_folder()
     {
         var slug = await ShareAsync();
@@ -37,7 +37,7 @@ public class ServiceTests : IDisposable
         Assert.True(item is { IsVideo: true, DurationSeconds: 1, ThumbUrl: not null } && item.Slug == slug && item.FolderId == folder.Id);
     }
 
-    [Fact] // J17, J18
+    [Fact]
     public async Task Viewers_and_the_chosen_quiz_land_on_the_server()
     {
         var slug = await ShareAsync();
@@ -53,7 +53,7 @@ public class ServiceTests : IDisposable
         Assert.Equal(new[] { "What is this video called?", "Who owns it?" }, quiz.Questions.Select(q => q.Text));
     }
 
-    [Fact] // J19
+    [Fact]
     public async Task Sign_in_renews_silently_a_refused_refresh_keeps_the_session_and_no_cached_account_signs_out()
     {
         var auth = new AuthService();
@@ -97,7 +97,7 @@ public class ServiceTests : IDisposable
         Assert.Null(await auth.GetSignedInNameAsync());
     }
 
-    [Fact] // J23
+    [Fact]
     public async Task Diagnostics_reach_the_server()
     {
         Serve();
@@ -105,7 +105,7 @@ public class ServiceTests : IDisposable
         Assert.Contains("the log tail", File.ReadAllText(Path.Combine(data, "desktop-logs.jsonl")));
     }
 
-    [Theory] // J28
+    [Theory]
     [InlineData("--share-cap 0", typeof(PlanLimitException))]
     [InlineData("--update-required", typeof(UpdateRequiredException))]
     public async Task Refusals_become_their_exceptions(string option, Type expected)

@@ -83,7 +83,7 @@ public class TrayTests
         Assert.Equal("Avalonia", closedBy);
     }
 
-    [Fact] // J17
+    [Fact]
     public void The_picker_shows_the_question_count_with_the_quiz_and_no_results_of_an_older_query()
     {
         var ana = new DirectoryUser(Guid.NewGuid(), "Ana Calderón", "ana.calderon@northwind.example");
@@ -113,7 +113,7 @@ public class TrayTests
         Assert.Equal(0, staleAfterLateReply);
     }
 
-    [Fact] // J18
+    [Fact]
     public void An_own_question_keeps_the_marked_choice_when_an_earlier_one_is_blank()
     {
         var draft = UiThread.Run(() =>
