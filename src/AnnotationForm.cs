@@ -45,7 +45,7 @@ internal sealed class AnnotationForm : Form
     private readonly List<Annotation> _annotations = new();
     private readonly Bitmap _image;
     private readonly SizeF _displaySize;
-    private readonly float _dpi;
+    private readonly float _dpiScale;
     private readonly Panel _canvas;
     private readonly TextBox _textEntry;
     private Tool _tool = Tool.Arrow;
@@ -102,7 +102,7 @@ internal sealed class AnnotationForm : Form
     {
         _image = image;
         // Everything below is sized in physical pixels for this monitor.
-        _dpi = DeviceDpi / 96f;
+        _dpiScale = DeviceDpi / 96f;
 
         // Fit the user's screen: image at most 85% of the working area.
         var area = Screen.PrimaryScreen?.WorkingArea.Size ?? new Size(1600, 900);
@@ -235,7 +235,7 @@ internal sealed class AnnotationForm : Form
             BorderStyle = BorderStyle.FixedSingle,
             BackColor = Color.FromArgb(32, 38, 42),
             Font = new Font(SystemFonts.DefaultFont.FontFamily,
-                            TextSize * _dpi, FontStyle.Bold, GraphicsUnit.Pixel),
+                            TextSize * _dpiScale, FontStyle.Bold, GraphicsUnit.Pixel),
         };
         // Without this the form's Accept/Cancel buttons take Enter and Escape before KeyDown sees them.
         _textEntry.PreviewKeyDown += (_, e) => e.IsInputKey |= e.KeyCode is Keys.Enter or Keys.Escape;
@@ -405,11 +405,11 @@ internal sealed class AnnotationForm : Form
         g.SmoothingMode = SmoothingMode.AntiAlias;
         foreach (var annotation in _annotations)
         {
-            Draw(g, annotation, 1, _dpi);
+            Draw(g, annotation, 1, _dpiScale);
         }
         // The shape being dragged is drawn last, above the committed marks, and is added to the
         // list only on mouse-up.
-        if (_draft != null) Draw(g, _draft, 1, _dpi);
+        if (_draft != null) Draw(g, _draft, 1, _dpiScale);
     }
 
     private Bitmap Flatten(Bitmap original)
@@ -427,7 +427,7 @@ internal sealed class AnnotationForm : Form
         var scale = original.Width / _displaySize.Width;
         foreach (var annotation in _annotations)
         {
-            Draw(g, annotation, scale, scale * _dpi);
+            Draw(g, annotation, scale, scale * _dpiScale);
         }
         return bitmap;
     }

@@ -221,9 +221,9 @@ internal sealed class ApiClient
                     // Error bodies are often problem JSON. An empty or non-JSON body makes this
                     // throw, which leaves all three fields null.
                     var problem = await response.Content.ReadFromJsonAsync<JsonElement>();
-                    title = problem.TryGetProperty("title", out var onTitle) ? onTitle.GetString() : null;
-                    detail = problem.TryGetProperty("detail", out var onDetail) ? onDetail.GetString() : null;
-                    code = problem.TryGetProperty("code", out var onCode) ? onCode.GetString() : null;
+                    title = problem.TryGetProperty("title", out var titleValue) ? titleValue.GetString() : null;
+                    detail = problem.TryGetProperty("detail", out var detailValue) ? detailValue.GetString() : null;
+                    code = problem.TryGetProperty("code", out var codeValue) ? codeValue.GetString() : null;
                 }
                 catch { /* non-JSON error body: keep the status-code message */ }
 

@@ -459,11 +459,11 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
             {
                 // Measures how long the current phase has lasted, for the log line and the
                 // stuck-overlay check.
-                var idle = DateTime.UtcNow - _phaseChangedAt;
-                FileLog.Write($"hotkey {action} ignored: phase {_phase} for {idle:mm\\:ss}");
+                var inPhase = DateTime.UtcNow - _phaseChangedAt;
+                FileLog.Write($"hotkey {action} ignored: phase {_phase} for {inPhase:mm\\:ss}");
                 // A selection that stays up for minutes means the overlay is stuck; a hotkey press
                 // cancels it.
-                if (_phase == Phase.Selecting && idle > TimeSpan.FromMinutes(2))
+                if (_phase == Phase.Selecting && inPhase > TimeSpan.FromMinutes(2))
                 {
                     FileLog.Write("selection overlay looks wedged — cancelling it");
                     RegionSelector.CancelPending();
@@ -956,11 +956,9 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
             // Annotation cancel has already deleted the file and set Idle, so the method returns
             // without further cleanup.
             if (!await MaybeAnnotateAsync(path, Loc.T("Upload"), force: forceAnnotate)) return;   // cancelled — discard, no upload
-            var (kept, renamed) = await MaybeRenameAsync(path, Loc.T("screenshot"));
+            var (kept, titleIsDefault) = await MaybeRenameAsync(path, Loc.T("screenshot"));
             path = kept;
-            // The rename tuple's second value is the title-is-default flag, even though the local
-            // name reads otherwise.
-            await PublishAsync(path, "image/png", isScreenshot: true, titleIsDefault: renamed);
+            await PublishAsync(path, "image/png", isScreenshot: true, titleIsDefault: titleIsDefault);
         }
         catch (Exception e)
         {
@@ -1110,9 +1108,9 @@ internal sealed class TrayContext : ApplicationContext, Ui.IFlyoutHost
             return;
         }
 
-        string ext = Path.GetExtension(dlg.FileName).Equals(".webm", StringComparison.OrdinalIgnoreCase)
+        string contentType = Path.GetExtension(dlg.FileName).Equals(".webm", StringComparison.OrdinalIgnoreCase)
             ? "video/webm" : "video/mp4";
-        PublishAsync(dlg.FileName, ext, isScreenshot: false, keptInCaptures: false);
+        PublishAsync(dlg.FileName, contentType, isScreenshot: false, keptInCaptures: false);
     }
 
     // ---- Thumbnails ----------------------------------------------------------

@@ -350,28 +350,28 @@ internal sealed class ViewerPickerDialog : Form
 
     private void AddSelected()
     {
-        if (_results.SelectedItem is not UserItem user)
+        if (_results.SelectedItem is not UserItem item)
         {
             return;
         }
 
-        _chosen.Add(user.User);
-        _selected.Items.Add(user);
-        _results.Items.Remove(user);
+        _chosen.Add(item.User);
+        _selected.Items.Add(item);
+        _results.Items.Remove(item);
         // Focus goes back to the search box, so the next name can be typed right away.
         _search.Focus();
     }
 
     private void RemoveSelected()
     {
-        if (_selected.SelectedItem is not UserItem user)
+        if (_selected.SelectedItem is not UserItem item)
         {
             return;
         }
 
         // Records compare by value, so this removes the matching user even though it is not the
         // same UserItem instance.
-        _chosen.Remove(user.User);
-        _selected.Items.Remove(user);
+        _chosen.Remove(item.User);
+        _selected.Items.Remove(item);
     }
 }

@@ -152,8 +152,8 @@ internal sealed class ControlPanelWindow : Window
         _list.ItemTemplate = new FuncDataTemplate<LibraryItem>((item, _) =>
             item is not null ? Row(item) : new Border());
 
-        var upload = VsUi.SecondaryButton(Loc.T("Local Folder"));
-        upload.Click += (_, _) => LocalFolderClicked?.Invoke();
+        var localFolder = VsUi.SecondaryButton(Loc.T("Local Folder"));
+        localFolder.Click += (_, _) => LocalFolderClicked?.Invoke();
         var hotkeysButton = VsUi.SecondaryButton(Loc.T("Hotkeys"));
         hotkeysButton.Click += (_, _) => HotkeysClicked?.Invoke();
         var uploadVideo = VsUi.SecondaryButton(Loc.T("Upload Video File…"));
@@ -194,7 +194,7 @@ internal sealed class ControlPanelWindow : Window
         var footerButtons = new StackPanel
         {
             Orientation = Orientation.Horizontal, Spacing = 6,
-            Children = { upload, hotkeysButton, uploadVideo },
+            Children = { localFolder, hotkeysButton, uploadVideo },
         };
         DockPanel.SetDock(_sign, Dock.Right);
         footer.Children.Add(_sign);
@@ -537,16 +537,16 @@ internal sealed class ControlPanelWindow : Window
                 TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis,
             });
 
-        var grid = new DockPanel { Margin = new Avalonia.Thickness(0, 4) };
+        var dock = new DockPanel { Margin = new Avalonia.Thickness(0, 4) };
         DockPanel.SetDock(actions, Dock.Right);
-        grid.Children.Add(actions);
-        grid.Children.Add(Thumb(item));
-        grid.Children.Add(texts);
+        dock.Children.Add(actions);
+        dock.Children.Add(Thumb(item));
+        dock.Children.Add(texts);
         var card = new Border
         {
             Padding = new Avalonia.Thickness(6),
             CornerRadius = new CornerRadius(8),
-            Child = grid,
+            Child = dock,
         };
         ((InputElement)card).PointerPressed += (_, e) =>
         {

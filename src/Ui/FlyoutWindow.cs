@@ -347,8 +347,8 @@ internal sealed class FlyoutWindow : Window
         // The heading row doubles as the back button to the main page and keeps the flyout open.
         panel.Children.Add(Row("\uE72B", Loc.T("Settings"), () => { _page = Page.Main; Refresh(); }, closeFlyout: false));
         panel.Children.Add(VsTheme.Hairline());
-        var borderless = Toggle(Loc.T("Compatibility Capture Engine"), () => _host.Settings.CompatibilityCaptureMode, v => _host.Settings.CompatibilityCaptureMode = v);
-        ToolTip.SetTip(borderless, Loc.T("Use Windows Graphics Capture for every display. Turn on if recording a secondary monitor crashes CalleVio."));
+        var compatibility = Toggle(Loc.T("Compatibility Capture Engine"), () => _host.Settings.CompatibilityCaptureMode, v => _host.Settings.CompatibilityCaptureMode = v);
+        ToolTip.SetTip(compatibility, Loc.T("Use Windows Graphics Capture for every display. Turn on if recording a secondary monitor crashes CalleVio."));
         panel.Children.Add(Columns(
             Column(
                 Toggle(Loc.T("Record Microphone"), () => _host.Settings.MicEnabled, v => _host.Settings.MicEnabled = v),
@@ -358,7 +358,7 @@ internal sealed class FlyoutWindow : Window
             Column(
                 Toggle(Loc.T("Email me when someone starts a share"), () => _host.Settings.NotifyOnStart, v => _host.Settings.NotifyOnStart = v),
                 Toggle(Loc.T("Annotate After Screenshot"), () => _host.Settings.AnnotateScreenshots, v => _host.Settings.AnnotateScreenshots = v),
-                borderless,
+                compatibility,
                 Toggle(Loc.T("Launch at Login"), _host.IsLaunchAtLogin, v => _host.SetLaunchAtLogin(v), save: false))));
         panel.Children.Add(VsTheme.Hairline());
         // The camera bubble corner ("off" disables it); its device picker only shows while it's on.

@@ -262,10 +262,10 @@ internal static class KeyMap
     /// </summary>
     public static System.Windows.Forms.Keys ToWinFormsModifiers(KeyModifiers mods)
     {
-        var returned = System.Windows.Forms.Keys.None;
-        if (mods.HasFlag(KeyModifiers.Control)) returned |= System.Windows.Forms.Keys.Control;
-        if (mods.HasFlag(KeyModifiers.Alt)) returned |= System.Windows.Forms.Keys.Alt;
-        if (mods.HasFlag(KeyModifiers.Shift)) returned |= System.Windows.Forms.Keys.Shift;
-        return returned;
+        var modifiers = System.Windows.Forms.Keys.None;
+        if (mods.HasFlag(KeyModifiers.Control)) modifiers |= System.Windows.Forms.Keys.Control;
+        if (mods.HasFlag(KeyModifiers.Alt)) modifiers |= System.Windows.Forms.Keys.Alt;
+        if (mods.HasFlag(KeyModifiers.Shift)) modifiers |= System.Windows.Forms.Keys.Shift;
+        return modifiers;
     }
 }

@@ -27,7 +27,7 @@ internal sealed class QuizPickerWindow : Window
     private readonly Button _send;
     private readonly Button _addOwn;
     private string _status = "pending";
-    private bool _closed;
+    private bool _confirmed;
 
     public QuizPickerWindow(ApiClient api, int videoId)
     {
@@ -139,7 +139,7 @@ internal sealed class QuizPickerWindow : Window
             // Abandoned while waiting, or picks still unconfirmed: send AI's
             // picks so a video still gets a quiz after the dialog closes —
             // but never a second time.
-            if (!_closed && (_status == "pending" || _status == "ready"))
+            if (!_confirmed && (_status == "pending" || _status == "ready"))
             {
                 // Sends no explicit question ids and no custom questions, and asks for the
                 // recommended set with auto-confirm on.
@@ -147,7 +147,7 @@ internal sealed class QuizPickerWindow : Window
                 catch (Exception ex) { FileLog.Write($"quiz auto-confirm failed: {ex.Message}"); }
                 // Set whether or not the call threw, so a failed auto-confirm is logged once and
                 // not retried.
-                _closed = true;
+                _confirmed = true;
             }
         };
     }
@@ -188,7 +188,7 @@ internal sealed class QuizPickerWindow : Window
                 case "confirmed":
                     // The server already holds a confirmed quiz, so closing must not trigger the
                     // auto-confirm.
-                    _closed = true;
+                    _confirmed = true;
                     Close();
                     break;
                 // Covers "ready" and any unrecognised status. Each of them stops polling and
@@ -243,7 +243,7 @@ internal sealed class QuizPickerWindow : Window
             await _api.ConfirmQuizAsync(_videoId, included, _custom, useRecommended, autoConfirm);
             // Set before Close() so the Closed handler sees the quiz as sent and skips its own
             // auto-confirm.
-            _closed = true;
+            _confirmed = true;
             Close();
         }
         catch (Exception ex)

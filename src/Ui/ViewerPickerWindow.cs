@@ -59,23 +59,23 @@ internal sealed class ViewerPickerWindow : Window
 
         // "Find people in your organization" / "Will be asked to watch" sit side by side,
         // 380 wide each.
-        const double page = 380;
+        const double columnWidth = 380;
 
         _search = new TextBox
         {
             PlaceholderText = Loc.T("Type a name or email"),
-            Width = page
+            Width = columnWidth
         };
         // Restarting the timer on every change delays the search until typing pauses for 300 ms.
         // The old text's results go at once, and a reply still on its way for it is dropped, so
         // Enter never adds a person from a query that is no longer typed.
         _search.TextChanged += (_, _) => { _searchVersion++; _results.Items.Clear(); _debounce.Stop(); _debounce.Start(); };
 
-        _results = new ListBox { Width = page, Height = 220 };
+        _results = new ListBox { Width = columnWidth, Height = 220 };
         _results.DoubleTapped += (_, _) => AddSelected();
 
         // Double-click, Delete or Backspace removes the highlighted person.
-        _selected = new ListBox { Width = page, Height = 220 };
+        _selected = new ListBox { Width = columnWidth, Height = 220 };
         _selected.DoubleTapped += (_, _) => RemoveSelected();
         _selected.KeyDown += (_, e) =>
         {
@@ -107,10 +107,10 @@ internal sealed class ViewerPickerWindow : Window
         {
             Text = Loc.T("Outside your organization (emails, comma-separated)"),
             TextWrapping = TextWrapping.Wrap,
-            MaxWidth = 380,
+            MaxWidth = columnWidth,
             Margin = new Thickness(0, 8, 0, 2)
         };
-        _customerEmails = new TextBox { Width = page };
+        _customerEmails = new TextBox { Width = columnWidth };
 
         // Quiz off by default; turning it on shows a hint that the questions come later.
         _seenProof = new CheckBox
