@@ -454,9 +454,7 @@ internal sealed class AnnotationForm : Form
                 }
                 break;
             case Tool.Oval:
-                using (var pen = new Pen(annotation.Color, width)
-                {
-                })
+                using (var pen = new Pen(annotation.Color, width))
                 {
                     g.DrawEllipse(pen, rect);
                 }

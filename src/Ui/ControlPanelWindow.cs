@@ -548,7 +548,7 @@ internal sealed class ControlPanelWindow : Window
             CornerRadius = new CornerRadius(8),
             Child = dock,
         };
-        ((InputElement)card).PointerPressed += (_, e) =>
+        card.PointerPressed += (_, e) =>
         {
             // A double click on a row opens its link. A single click only selects the row.
             if (e.ClickCount == 2)
@@ -568,10 +568,7 @@ internal sealed class ControlPanelWindow : Window
         moveRoot.Items.Add(FlyoutItem(Loc.T("No folder"), () => _ = MoveItemAsync(item, null)));
         foreach (var folder in _folderList)
         {
-            // Each menu closure gets its own copy of the folder id, taken from the folder it was
-            // built for.
-            var folderId = folder.Id;
-            moveRoot.Items.Add(FlyoutItem(folder.Name, () => _ = MoveItemAsync(item, folderId)));
+            moveRoot.Items.Add(FlyoutItem(folder.Name, () => _ = MoveItemAsync(item, folder.Id)));
         }
         menu.Items.Add(moveRoot);
         card.ContextFlyout = menu;

@@ -251,7 +251,7 @@ internal sealed class FlyoutWindow : Window
         if (_host.Phase != FlyoutPhase.Idle)
         {
             panel.Children.Add(VsTheme.Hairline());
-            panel.Children.Add(Row("\uE7E8", Loc.T("Quit CalleVio"), () => _host.Quit()));
+            panel.Children.Add(Row(VsTheme.PowerGlyph, Loc.T("Quit CalleVio"), () => _host.Quit()));
         }
         else
         {
@@ -291,9 +291,7 @@ internal sealed class FlyoutWindow : Window
             var screensMenu = new MenuFlyout();
             foreach (var screen in screens)
             {
-                // A per-item copy, so each menu item keeps its own screen.
-                var captured = screen;
-                screensMenu.Items.Add(Item(MonitorNames.For(captured), () => Act(() => _host.StartFullScreenRecording(captured))));
+                screensMenu.Items.Add(Item(MonitorNames.For(screen), () => Act(() => _host.StartFullScreenRecording(screen))));
             }
             panel.Children.Add(SubmenuRow("\uE7F4", Loc.T("Record Full Screen"), screensMenu));
         }
@@ -406,7 +404,7 @@ internal sealed class FlyoutWindow : Window
             signedIn.Margin = new Avalonia.Thickness(12, 4, 12, 0);
             panel.Children.Add(signedIn);
             panel.Children.Add(Columns(
-                Column(Row("\uE7E8", Loc.T("Sign Out"), () => _host.SignOut())),
+                Column(Row(VsTheme.PowerGlyph, Loc.T("Sign Out"), () => _host.SignOut())),
                 Column(Row("\uE711", Loc.T("Quit CalleVio"), () => _host.Quit()))));
         }
         else

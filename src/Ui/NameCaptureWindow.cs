@@ -14,7 +14,7 @@ internal sealed class NameCaptureWindow : Window
 
     public NameCaptureWindow(string currentName, string kind)
     {
-        VsUi.Dialog(this, Loc.T("Name this {kind}", new (string, string)[] { ("kind", kind) }), true);
+        VsUi.Dialog(this, Loc.T("Name this {kind}", ("kind", kind)), true);
 
         // Prefilled with the current name; SelectAll on open lets typing replace it in one go.
         _name = new TextBox { Text = currentName, Width = 360 };
